@@ -270,7 +270,7 @@ namespace EldaTix
         static List<object> _yazicilar = new List<object>();
         static string _varsayilanYazici = "";
 
-        static void Isle(Req q, Res s)
+        internal static void Isle(Req q, Res s)
         {
             try {
                 if (q.Path == "/" || q.Path == "/index.html") { s.Send(200, "text/html; charset=utf-8", _sayfa, "no-cache"); return; }

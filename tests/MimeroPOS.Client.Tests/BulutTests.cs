@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using Alfa;
+using EldaTix;
+using Xunit;
+
+namespace MimeroPOS.Client.Tests
+{
+    public class BulutTests
+    {
+        [Fact]
+        public void WsClient_iki_yonlu_ping_ve_kapanis()
+        {
+            string uzun = new string('ş', 300);
+            using (var sv = new TestWs(w =>
+            {
+                var m = w.Al();
+                w.Gonder(9, "p");                       // ping: istemci pong dönmeli
+                var pong = w.Al();
+                w.Gonder(1, pong.Item1 + ":" + pong.Item2 + "|" + m.Item2);
+                w.Gonder(1, uzun);
+                w.Gonder(8, "");
+                w.Al();
+            }))
+            using (var ws = WsClient.Connect("ws://127.0.0.1:" + sv.Port + "/client-ws?anahtar=A%20B"))
+            {
+                ws.SendText("merhaba ğ");
+                Assert.Equal("10:p|merhaba ğ", ws.Receive());
+                Assert.Equal(uzun, ws.Receive());
+                Assert.Null(ws.Receive());
+                Assert.Equal("GET /client-ws?anahtar=A%20B HTTP/1.1", sv.IstekSatiri);
+            }
+        }
+
+        [Fact]
+        public void WsClient_reddi_durum_ve_metinle_bildirir()
+        {
+            using (var sv = new TestWs(null, "lisans yok"))
+            {
+                var e = Assert.Throws<Exception>(() => WsClient.Connect("ws://127.0.0.1:" + sv.Port + "/client-ws"));
+                Assert.Contains(" 403", e.Message);
+                Assert.Contains("lisans yok", e.Message);
+            }
+        }
+
+        [Fact]
+        public void Tunel_istegi_yerel_panelle_ayni_yaniti_verir()
+        {
+            Ortam.Hazirla();
+            var y = Tunel.Isle(J.Obj("method", "POST", "path", "/api/iptal-ayar", "body", J.Obj("neden", "yogun", "oto", false)));
+            Assert.True(J.IsTrue(y, "ok"));
+            Assert.Equal("yogun", J.S(J.Get(y, "body"), "neden"));
+            Assert.Equal("yogun", J.S(Cfg.Read(), "iptalNedeni"));
+            y = Tunel.Isle(J.Obj("method", "POST", "path", "/api/iptal-ayar", "body", "{\"neden\":\"uydurma\"}"));
+            Assert.Equal(400, J.Num(y, "status"));
+            Assert.Equal("Geçersiz iptal nedeni.", J.S(J.Get(y, "body"), "hata"));
+            Assert.Equal(404, J.Num(Tunel.Isle(J.Obj("path", "/api/yok?x=1")), "status"));
+            y = Tunel.Isle(J.Obj("path", "/musteri-ekrani"));
+            Assert.StartsWith("text/html", J.S(y, "tur"));
+            Assert.Contains("/api/musteri-ekrani/liste", Encoding.UTF8.GetString(Convert.FromBase64String(J.S(y, "veri"))));
+        }
+
+        [Fact]
+        public void Updater_yeni_surumu_secilen_dosyalarla_kurar()
+        {
+            Assert.True(Updater.Yeni("1.10.0", "1.9.9"));
+            Assert.False(Updater.Yeni("0.9.9", "0.9.9"));
+            Assert.False(Updater.Yeni("", "0.9.9"));
+            Updater.Never = new[] { "config.json" };
+            Assert.Equal(new List<string> { "a.exe", "alt/b.dll" }, Updater.Secilen(new[] { "a.exe", "config.json", "../x", "alt/b.dll", "/etc/y" }));
+
+            string d = Ortam.Hazirla(), kok = Path.Combine(d, "kok"), kanal = Path.Combine(d, "kanal");
+            Directory.CreateDirectory(kok); Directory.CreateDirectory(Path.Combine(kanal, "alt"));
+            File.WriteAllText(Path.Combine(kok, "a.exe"), "eski"); File.WriteAllText(Path.Combine(kok, "config.json"), "{\"benim\":1}");
+            File.WriteAllText(Path.Combine(kanal, "a.exe"), "yeni"); File.WriteAllText(Path.Combine(kanal, "alt", "b.dll"), "b");
+            File.WriteAllText(Path.Combine(kanal, "config.json"), "{}"); File.WriteAllText(Path.Combine(kanal, "surum.txt"), "1.0.0");
+            int port = Ortam.BosPort();
+            var sv = new Bulut.BulutSunucu(port, kanal); sv.Start();
+            try
+            {
+                License.CloudUrl = "http://127.0.0.1:" + port; Updater.Root = kok; Updater.Channel = "guncelleme"; Updater.DefaultVersion = "0.9.9";
+                Assert.True(Updater.Guncelle());
+                Assert.Equal("yeni", File.ReadAllText(Path.Combine(kok, "a.exe")));
+                Assert.Equal("b", File.ReadAllText(Path.Combine(kok, "alt", "b.dll")));
+                Assert.Equal("{\"benim\":1}", File.ReadAllText(Path.Combine(kok, "config.json")));
+                Assert.Equal("1.0.0", Updater.Kurulu());
+                Assert.False(Updater.Guncelle());   // aynı sürüm: değişiklik yok
+            }
+            finally { sv.Stop(); }
+        }
+    }
+}
