@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Alfa;
 
 namespace EldaTix
@@ -88,7 +89,93 @@ namespace EldaTix
             return Platform(o) == "ty" ? "TY-" + p : p;
         }
 
-        public static void Uygula(bool acik, Dictionary<string, object> ayar) { throw new NotImplementedException("see issue 3"); }
-        public static void Durdur() { _calis = false; }
+        /// <summary>Bulut ayarı: ayarlar.online {magazalar, samba, eslesme, kasaYok}; modül açıksa döngü başlar.</summary>
+        public static void Uygula(bool acik, Dictionary<string, object> ayar)
+        {
+            lock (_kilit)
+            {
+                if (ayar != null)
+                {
+                    _magazalar = J.LL(J.Get(ayar, "magazalar")).Select(J.D).Where(x => x != null).Select(TrendyolMagaza.Oku).ToList();
+                    _samba = J.D(J.Get(ayar, "samba")) ?? new Dictionary<string, object>();
+                    _eslesme = J.D(J.Get(ayar, "eslesme")) ?? new Dictionary<string, object>();
+                    KasaYok = J.IsTrue(ayar, "kasaYok");
+                    _pa = null;
+                }
+                if (!acik || _calis) { _uyan.Set(); if (!acik) Durdur(); return; }
+                _calis = true;
+            }
+            Log.Write("[online] Online Siparişler başladı (" + _magazalar.Count(m => m.Aktif) + " mağaza" + (KasaYok ? ", kasa programı yok" : "") + ").");
+            new Thread(Dongu) { IsBackground = true, Name = "online" }.Start();
+        }
+
+        public static void Durdur()
+        {
+            if (!_calis) return;
+            _calis = false; _uyan.Set();
+            Kaydet();
+            Log.Write("[online] Online Siparişler durdu.");
+        }
+
+        static void Dongu()
+        {
+            while (_calis)
+            {
+                try { Tur(); } catch (Exception e) { _genelHata = e.Message; LogBir("tur", "[online] " + e.Message); }
+                Kaydet();
+                _uyan.WaitOne(10000);
+            }
+        }
+
+        /// <summary>Bir tur: her aktif mağazanın siparişleri çekilir, sonra kasa ile eşitleme ve zamanlı işler.</summary>
+        static void Tur()
+        {
+            List<TrendyolMagaza> ml;
+            lock (_kilit) ml = _magazalar.Where(m => m.Aktif).ToList();
+            foreach (var m in ml)
+            {
+                if (!_calis) return;
+                try
+                {
+                    if (m.Platform == "ty") CekTrendyol(m); else CekYsMg(m);
+                    _sonCekme[m.Id] = DateTime.Now;
+                    lock (_magazaHata) _magazaHata.Remove(m.Id);
+                }
+                catch (Exception e)
+                {
+                    lock (_magazaHata) _magazaHata[m.Id] = e.Message;
+                    LogBir("m|" + m.Id, "[online] " + m.Ad + ": siparişler alınamadı: " + e.Message);
+                }
+            }
+            string hata = "";
+            foreach (Action a in new Action[] { () => Esitle(ml), () => OtoIlerlet(ml), KayipBagla, KalanlariIsle, () => CalismaDongu(ml) })
+                try { a(); } catch (Exception e) { hata = e.Message; LogBir("a|" + a.Method.Name, "[online] " + e.Message); }
+            if (!KasaYok && Bulut.Bagli && (DateTime.UtcNow - _menuGitti).TotalMinutes >= 30) MenuGonder();
+            _genelHata = hata;
+        }
+
+        static void CekTrendyol(TrendyolMagaza m)
+        {
+            foreach (var p in TrendyolApi.Paketler(m))
+            {
+                string k = J.S(p, "id"), key = m.MagazaId + "|" + k, st = J.S(p, "packageStatus");
+                Dictionary<string, object> r;
+                lock (_kilit)
+                {
+                    r = J.D(J.Get(Siparisler(), key));
+                    if (r == null)
+                    {
+                        r = Ayikla(p);
+                        r["paket"] = k; r["magaza"] = m.MagazaId; r["platform"] = "ty"; r["durum"] = st;
+                        r["olusmaMs"] = (long)J.NumOr(J.Get(p, "packageCreationDate"), J.NowMs());
+                        r["ticketId"] = Son(st) ? -1L : 0L; r["ham"] = J.Str(p);
+                        Siparisler()[key] = r; _kirli = true;
+                    }
+                    else if (st != J.S(r, "durum") && (Son(st) || SiraNo(st) > SiraNo(J.S(r, "durum"))) && !Son(J.S(r, "durum")))
+                    { r["durum"] = st; r["ham"] = J.Str(p); _kirli = true; }
+                }
+                Sonra(m, r, p, key);
+            }
+        }
     }
 }
