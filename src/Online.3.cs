@@ -19,6 +19,7 @@ namespace EldaTix
         static List<Urun> _urunler;
         static DateTime _urunZaman, _oneriZaman;
         static Dictionary<string, object> _veri;
+        static volatile int _nesil;
 
         public const string TeslimatUrunAdi = "Teslimat Ücreti";
         public const string YedekUrunAdi = "Online Ürün";
@@ -104,9 +105,11 @@ namespace EldaTix
                 }
                 if (!acik || _calis) { _uyan.Set(); if (!acik) Durdur(); return; }
                 _calis = true;
+                _nesil++;
             }
             Log.Write("[online] Online Siparişler başladı (" + _magazalar.Count(m => m.Aktif) + " mağaza" + (KasaYok ? ", kasa programı yok" : "") + ").");
-            new Thread(Dongu) { IsBackground = true, Name = "online" }.Start();
+            int nesil = _nesil;
+            new Thread(() => Dongu(nesil)) { IsBackground = true, Name = "online" }.Start();
         }
 
         public static void Durdur()
@@ -117,9 +120,9 @@ namespace EldaTix
             Log.Write("[online] Online Siparişler durdu.");
         }
 
-        static void Dongu()
+        static void Dongu(int nesil)
         {
-            while (_calis)
+            while (_calis && nesil == _nesil)
             {
                 try { Tur(); } catch (Exception e) { _genelHata = e.Message; LogBir("tur", "[online] " + e.Message); }
                 Kaydet();

@@ -63,6 +63,48 @@ namespace MimeroPOS.Client.Tests
         }
 
         [Fact]
+        public void Kayitli_ayarla_baslar_tunel_yanitlar_lisans_kapatinca_durur()
+        {
+            string d = Ortam.Hazirla();
+            string ayar = J.Str(J.Obj("tip", "ayar", "isletme", "Deneme", "moduller", J.Obj("online", true, "ciftekran", true, "qrmenu", true),
+                "ayarlar", J.Obj("online", J.Obj("kasaYok", true, "magazalar", new List<object>()))));
+            File.WriteAllBytes(Path.Combine(d, "ayar.dat"), System.Security.Cryptography.ProtectedData.Protect(Encoding.UTF8.GetBytes(ayar),
+                Encoding.UTF8.GetBytes("MimeroPOS-Client-ayar"), System.Security.Cryptography.DataProtectionScope.LocalMachine));
+            var alinan = new List<string>();
+            var bitti = new System.Threading.ManualResetEvent(false);
+            using (var sv = new TestWs(w =>
+            {
+                string o; do o = w.Al().Item2; while (!o.Contains("\"onay\""));   // önce bekleyen olaylar gelir
+                alinan.Add(o);
+                w.Gonder(1, J.Str(J.Obj("tip", "http", "id", "7", "istek", J.Obj("method", "POST", "path", "/api/iptal-ayar", "body", J.Obj("neden", "kapali")))));
+                string m; do m = w.Al().Item2; while (!m.Contains("\"yanit\""));
+                alinan.Add(m);
+                w.Gonder(1, J.Str(J.Obj("tip", "kapat", "neden", "lisans")));
+                System.Threading.Thread.Sleep(500);
+                bitti.Set();
+                w.Al();
+            }))
+            {
+                Cfg.Update(c => { c["anahtar"] = "ABC12"; c["bulutUrl"] = "http://127.0.0.1:" + sv.Port; });
+                EldaTix.Bulut.Baslat();
+                try
+                {
+                    Assert.True(Online.Calisiyor);
+                    var durum = Moduller.Durum();
+                    Assert.Equal(new List<object> { "ciftekran", "online", "qrmenu" }, J.LL(J.Get(durum, "moduller")));
+                    Assert.True(durum.ContainsKey("online") && durum.ContainsKey("ciftekran"));
+                    Assert.True(bitti.WaitOne(15000));
+                    Assert.Equal("onay", J.S(J.ParseObj(alinan[0]), "tip"));
+                    var y = J.ParseObj(alinan[1]);
+                    Assert.Equal("7", J.S(y, "id")); Assert.Equal(200, J.Num(y, "status")); Assert.Equal("kapali", J.S(J.Get(y, "body"), "neden"));
+                    Assert.False(File.Exists(Path.Combine(d, "ayar.dat")));
+                    Assert.False(Online.Calisiyor);
+                }
+                finally { EldaTix.Bulut.Durdur(); CiftEkran.Uygula(false); }
+            }
+        }
+
+        [Fact]
         public void Updater_yeni_surumu_secilen_dosyalarla_kurar()
         {
             Assert.True(Updater.Yeni("1.10.0", "1.9.9"));
