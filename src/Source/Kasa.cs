@@ -62,11 +62,11 @@ namespace EldaTix
         {
             return new Pos[]
             {
-                new Pos { Ad = "SambaPOS", Kok = Path.Combine(PD, @"SambaPOS\SambaPOS5"), AyarAdi = "SambaSettings.txt",
+                new Pos { Ad = "SambaPOS", Kok = Path.Combine(PD, "SambaPOS", "SambaPOS5"), AyarAdi = "SambaSettings.txt",
                           Hizmet = "SambaPOS-MessagingServer", Gorunen = "SambaPOS MessagingServer",
                           Exeler = new[] { "Samba.MessagingServer.WindowsService64.exe", "Samba.MessagingServer.WindowsService.exe" },
                           Klasorler = new[] { @"%ProgramFiles(x86)%\SambaPOS5", @"%ProgramFiles%\SambaPOS5", @"C:\SambaPOS5", @"C:\SambaPOS" } },
-                new Pos { Ad = "AlfaPOS", Kok = Path.Combine(PD, @"AlfaPOS\AlfaPOS5"), AyarAdi = "AlfaSettings.txt",
+                new Pos { Ad = "AlfaPOS", Kok = Path.Combine(PD, "AlfaPOS", "AlfaPOS5"), AyarAdi = "AlfaSettings.txt",
                           Hizmet = "AlfaPos-MessagingServer", Gorunen = "AlfaPos MessagingServer",
                           Exeler = new[] { "Alfa.MessagingServer.WindowsService64.exe", "Alfa.MessagingServer.WindowsService.exe" },
                           Klasorler = new[] { @"C:\alfapos", @"C:\AlfaPOS5", @"%ProgramFiles(x86)%\AlfaPOS5", @"%ProgramFiles%\AlfaPOS5", @"%ProgramFiles(x86)%\AlfaPOS", @"%ProgramFiles%\AlfaPOS" } },
@@ -264,6 +264,10 @@ namespace EldaTix
             return pr.ExitCode;
         }
 
+        //Mono'da ServiceController.StartType yok; okunamazsa otomatik sayılır (ayrı yöntemde: yoksa çağıranın derlenmesi düşer)
+        private static ServiceStartMode BaslangicTuru(ServiceController s) { try { return StartType(s); } catch (MissingMethodException) { return ServiceStartMode.Automatic; } }
+        private static ServiceStartMode StartType(ServiceController s) { return s.StartType; }
+
         //---- port yoklaması (soket)
         private static bool PortCevapVeriyor(int port)
         {
@@ -294,7 +298,7 @@ namespace EldaTix
             if (Kuru) { Alfa.Log.Write("[kuru] " + ad + " otomatik başlangıç + yeniden başlatma ayarı"); return; }
             using (var svc = new ServiceController(ad))
             {
-                if (svc.Status == ServiceControllerStatus.Running && svc.StartType == ServiceStartMode.Manual)
+                if (svc.Status == ServiceControllerStatus.Running && BaslangicTuru(svc) == ServiceStartMode.Manual)
                 {
                     Sc("config \"" + ad + "\" start= auto");
                     Yapildi("Mesaj Sunucusu otomatik başlangıca alındı.", true);
@@ -312,7 +316,7 @@ namespace EldaTix
             using (var svc = new ServiceController(_hizmet))
             {
                 _hizmetDurum = svc.Status.ToString();
-                if (svc.StartType == ServiceStartMode.Disabled) { LogBir("devredisi", "[kasa] " + _hizmet + " devre dışı bırakılmış; dokunulmadı."); return; }   //yönetici öyle istemiş
+                if (BaslangicTuru(svc) == ServiceStartMode.Disabled) { LogBir("devredisi", "[kasa] " + _hizmet + " devre dışı bırakılmış; dokunulmadı."); return; }   //yönetici öyle istemiş
                 if (svc.Status == ServiceControllerStatus.Stopped || svc.Status == ServiceControllerStatus.Paused)
                 {
                     //port başka bir sunucuda cevap veriyorsa başlatılmaz
