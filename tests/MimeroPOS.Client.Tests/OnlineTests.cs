@@ -14,6 +14,7 @@ namespace MimeroPOS.Client.Tests
     {
         readonly Platformlar.PlatformSunucu _sv;
         readonly string _kok;
+        readonly string _ty = "5" + new Random().Next(10000, 99999);       // her testte ayrı mağaza: önceki testin döngüsü karışmasın
 
         public OnlineTests()
         {
@@ -23,9 +24,9 @@ namespace MimeroPOS.Client.Tests
             _kok = "http://127.0.0.1:" + port;
             _sv = new Platformlar.PlatformSunucu(port); _sv.Start();
             Online.Uygula(true, J.Obj("kasaYok", true, "magazalar", new List<object> {
-                J.Obj("id", "t1", "ad", "TY", "platform", "ty", "magazaId", "501", "saticiId", "77", "ortam", _kok + "/ty", "apiKey", "k", "apiSecret", "s"),
-                J.Obj("id", "y1", "ad", "YS", "platform", "ys", "magazaId", "y501", "ortam", _kok + "/ys", "apiKey", "k"),
-                J.Obj("id", "m1", "ad", "MG", "platform", "mg", "magazaId", "m501", "ortam", _kok + "/mg", "apiKey", "k") }));
+                J.Obj("id", "t1", "ad", "TY", "platform", "ty", "magazaId", _ty, "saticiId", "77", "ortam", _kok + "/ty", "apiKey", "k", "apiSecret", "s"),
+                J.Obj("id", "y1", "ad", "YS", "platform", "ys", "magazaId", "y" + _ty, "ortam", _kok + "/ys", "apiKey", "k"),
+                J.Obj("id", "m1", "ad", "MG", "platform", "mg", "magazaId", "m" + _ty, "ortam", _kok + "/mg", "apiKey", "k") }));
         }
 
         public void Dispose() { Online.Durdur(); _sv.Stop(); }
@@ -41,11 +42,11 @@ namespace MimeroPOS.Client.Tests
 
         string Ekle(string platform, object teslimat, string odeme, params object[] ek)
         {
-            var g = J.Obj("platform", platform, "magaza", platform == "ty" ? "501" : platform.Substring(0, 1) + "501", "saticiId", "77", "teslimat", teslimat, "odeme", odeme,
+            var g = J.Obj("platform", platform, "magaza", platform == "ty" ? _ty : platform.Substring(0, 1) + _ty, "saticiId", "77", "teslimat", teslimat, "odeme", odeme,
                 "satirlar", new List<object> { J.Obj("ad", "Adana Dürüm", "adet", 2, "fiyat", 150, "secenekler", new List<object> { "Acılı", "-Soğan" }), J.Obj("ad", "Ayran", "adet", 1, "fiyat", 30) });
             for (int i = 0; i < ek.Length; i += 2) g[(string)ek[i]] = ek[i + 1];
             var id = J.S(Platform("/siparis", g), "id");
-            return platform == "ty" ? "501|" + id : platform.Substring(0, 1) + "501|" + platform.ToUpperInvariant() + "-" + id;
+            return platform == "ty" ? _ty + "|" + id : platform.Substring(0, 1) + _ty + "|" + platform.ToUpperInvariant() + "-" + id;
         }
 
         static Dictionary<string, object> Bekle(string anahtar, Func<Dictionary<string, object>, bool> kosul)
@@ -149,11 +150,11 @@ namespace MimeroPOS.Client.Tests
             Assert.Empty(J.LL(J.Get(Platform("/durum"), "siparisler")));
 
             Online.MagazaCalisma("y1", "yogun", 5);
-            var mg = J.LL(J.Get(Platform("/durum"), "magazalar")).Single(x => J.S(x, "id") == "y501");
+            var mg = J.LL(J.Get(Platform("/durum"), "magazalar")).Single(x => J.S(x, "id") == "y" + _ty);
             Assert.Equal("CLOSED", J.S(mg, "durum")); Assert.True(J.IsTrue(mg, "yogun"));
             var magazalar = (Dictionary<string, object>)((Dictionary<string, object>)Ozel("_veri"))["magazalar"];
             lock (Ozel("_kilit")) ((Dictionary<string, object>)magazalar["y1"])["kapaliBitis"] = J.NowMs() - 1000;   // süre doldu
-            for (int i = 0; i < 100 && J.S(J.LL(J.Get(Platform("/durum"), "magazalar")).Single(x => J.S(x, "id") == "y501"), "durum") != "OPEN"; i++)
+            for (int i = 0; i < 100 && J.S(J.LL(J.Get(Platform("/durum"), "magazalar")).Single(x => J.S(x, "id") == "y" + _ty), "durum") != "OPEN"; i++)
             { ((AutoResetEvent)Ozel("_uyan")).Set(); Thread.Sleep(150); }
             Assert.Equal("acik", J.S(Online.Magazalar().Single(x => J.S(x, "id") == "y1"), "mod"));
         }
