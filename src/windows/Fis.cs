@@ -119,8 +119,10 @@ namespace EldaTix
                             var g = e.Graphics;
                             var kenar = e.MarginBounds;
                             float x0 = kenar.Left, w = Math.Min((float)kenar.Width, 290f), y = kenar.Top, alt = kenar.Bottom;
-                            using (var sagli = new StringFormat { Alignment = StringAlignment.Far })
-                            using (var ortali = new StringFormat { Alignment = StringAlignment.Center })
+                            // NoClip: Mono yazıcıda yerleşim dikdörtgenini birim ölçeklemeden kırpar, yazı çıkmaz
+                            using (var sagli = new StringFormat(StringFormatFlags.NoClip) { Alignment = StringAlignment.Far })
+                            using (var ortali = new StringFormat(StringFormatFlags.NoClip) { Alignment = StringAlignment.Center })
+                            using (var sola = new StringFormat(StringFormatFlags.NoClip))
                             {
                                 for (; sayac < l.Count; sayac++)
                                 {
@@ -147,13 +149,13 @@ namespace EldaTix
                                     else if (s2.Sag != null)
                                     {
                                         float sagW = g.MeasureString(s2.Sag, s2.F).Width + 4f;
-                                        g.DrawString(s2.Sol, s2.F, Brushes.Black, new RectangleF(x0, y, Math.Max(40f, w - sagW), h));
+                                        g.DrawString(s2.Sol, s2.F, Brushes.Black, new RectangleF(x0, y, Math.Max(40f, w - sagW), h), sola);
                                         g.DrawString(s2.Sag, s2.F, Brushes.Black, new RectangleF(x0, y, w, h), sagli);
                                     }
                                     else
                                     {
                                         g.DrawString(s2.Sol, s2.F, Brushes.Black, new RectangleF(x0, y, w, h),
-                                            s2.Orta ? ortali : StringFormat.GenericDefault);
+                                            s2.Orta ? ortali : sola);
                                     }
 
                                     y += h + s2.Ara;

@@ -54,7 +54,8 @@ namespace EldaTix
                             run.SetValue("MimeroPOS Bildirim", "\"" + Exe + "\" /bildirim");
                     }
                     catch { }
-                var th = new Thread(() => { Application.EnableVisualStyles(); Application.Run(new Gozcu()); });
+                // gizli pencere ana form yapılmaz: Mono'da gizli ana formun zamanlayıcıları çalışmıyor
+                var th = new Thread(() => { Application.EnableVisualStyles(); var g = new Gozcu(); Application.Run(); GC.KeepAlive(g); });
                 th.SetApartmentState(ApartmentState.STA);
                 th.Start();
                 th.Join();
@@ -324,7 +325,13 @@ namespace EldaTix
                 if (resimYolu != null)
                     try
                     {
-                        using (var bmp = new Bitmap(k.Width, k.Height)) { k.DrawToBitmap(bmp, new Rectangle(0, 0, k.Width, k.Height)); bmp.Save(resimYolu); }
+                        using (var bmp = new Bitmap(k.Width, k.Height))
+                        {
+                            k.DrawToBitmap(bmp, new Rectangle(0, 0, k.Width, k.Height));
+                            // Mono'nun DrawToBitmap'i alt denetimleri çizmez: her biri kendi yerine, alttan üste çizilir
+                            foreach (var c in k.Controls.Cast<Control>().Reverse()) c.DrawToBitmap(bmp, c.Bounds);
+                            bmp.Save(resimYolu);
+                        }
                         File.WriteAllText(resimYolu + ".txt", "konum " + k.Location + " boyut " + k.Size + " çalışma alanı " + Screen.PrimaryScreen.WorkingArea + " en üstte " + k.TopMost + " görünür " + k.Visible);
                     }
                     catch (Exception e) { try { File.WriteAllText(resimYolu + ".txt", e.ToString()); } catch { } }
