@@ -69,7 +69,7 @@ namespace Alfa
             {
                 try { Console.WriteLine(satir); } catch { }
                 if (_klasor == null) return;
-                try { File.AppendAllText(Path.Combine(_klasor, simdi.ToString("yyyy-MM-dd") + ".log"), satir + Environment.NewLine, Encoding.UTF8); }
+                try { File.AppendAllText(Path.Combine(_klasor, simdi.ToString("yyyy-MM-dd") + ".log"), satir + Environment.NewLine, new UTF8Encoding(false)); }
                 catch { }
             }
         }

@@ -99,6 +99,7 @@ namespace EldaTix
             {
                 case 0:
                 case 1073: /* zaten kurulu */
+                case 1073 & 0xFF: /* Unix'te çıkış kodu 8 bit: 1073 → 49 */
                     sc("description " + HizmetAdi + " \"MimeroPOS Client - kasa programi modulleri (Online Siparisler ...). Panel: pos-bulut.example/client\"");
                     sc("failure " + HizmetAdi + " reset= 86400 actions= restart/5000/restart/10000/restart/30000");
                     return sc("start " + HizmetAdi) == 0 ? 0 : 0;

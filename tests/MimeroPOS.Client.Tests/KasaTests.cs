@@ -29,7 +29,7 @@ namespace MimeroPOS.Client.Tests
             Files.Write(Path.Combine(d, "pd", "SambaPOS", "SambaPOS5", "SambaSettings.txt"), SambaPOS.KasaSunucu.Ayarlar(sql, mesaj));
             _pk = "http://127.0.0.1:" + pl;
             _pl = new Platformlar.PlatformSunucu(pl); _pl.Start();
-            Samba.MesajAdresiTazele(); Samba.Denetle();
+            Db.Reset(); Samba.MesajAdresiTazele(); Samba.Denetle();     // arka plandaki bekçi eski bağlantıyı önbelleğe almış olabilir
             Online.Uygula(true, J.Obj("kasaYok", false, "magazalar", new List<object> {
                 J.Obj("id", "t1", "ad", "TY", "platform", "ty", "magazaId", _ty, "saticiId", "77", "ortam", _pk + "/ty", "apiKey", "k", "otoKabul", true),
                 J.Obj("id", "y1", "ad", "YS", "platform", "ys", "magazaId", _ys, "ortam", _pk + "/ys", "apiKey", "k", "otoKabul", true) }));

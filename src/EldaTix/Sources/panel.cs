@@ -254,7 +254,8 @@ namespace EldaTix
                 // autoplay + bildirim + bağımsız profil: ses, panel daha önce açılmamış olsa da çalsın ve tarayıcı bildirimi gelmesin
                 if (System.IO.File.Exists(p)) { Process.Start(p, "--app=" + url + " --window-size=1280,860 --autoplay-policy=no-user-gesture-required --disable-notifications --no-first-run --no-default-browser-check --user-data-dir=\"" + profil + "\""); return; }
             }
-            Process.Start(url);
+            try { Process.Start(url); }
+            catch (System.ComponentModel.Win32Exception) { Process.Start("xdg-open", url); }   // Mono adresi kabukla açamıyor
         }
 
         // ---------- Panel API ----------
