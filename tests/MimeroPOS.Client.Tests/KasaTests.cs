@@ -22,7 +22,7 @@ namespace MimeroPOS.Client.Tests
         {
             string d = Ortam.Hazirla();
             _ys = "y" + _ty;
-            foreach (var f in new[] { "_veri", "_pa", "_urunler" }) typeof(Online).GetField(f, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            foreach (var f in new[] { "_veri", "_pa", "_urunler" }) Ortam.Ozel(f, null);
             int sql = Ortam.BosPort(), mesaj = Ortam.BosPort(), pl = Ortam.BosPort();
             _kasa = new SambaPOS.KasaSunucu(Path.Combine(d, "samba.db"), sql, mesaj); _kasa.Start();
             _mk = "http://127.0.0.1:" + mesaj;
@@ -37,7 +37,6 @@ namespace MimeroPOS.Client.Tests
 
         public void Dispose() { Online.Durdur(); _pl.Stop(); _kasa.Stop(); }
 
-        static object Ozel(string ad) { return typeof(Online).GetField(ad, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); }
         List<object[]> Sql(string q, params object[] p) { return _kasa.Db.Sorgu(q, p); }
         static void Kasa(string yol, object g) { Web.PostJson(yol, g, 5000, null); }
 
@@ -50,18 +49,6 @@ namespace MimeroPOS.Client.Tests
         }
 
         static object Satir(string ad, int adet, double fiyat, params string[] sec) { return J.Obj("ad", ad, "adet", adet, "fiyat", fiyat, "secenekler", sec.ToList()); }
-
-        static Dictionary<string, object> Bekle(string anahtar, Func<Dictionary<string, object>, bool> kosul)
-        {
-            for (int i = 0; i < 150; i++)
-            {
-                ((AutoResetEvent)Ozel("_uyan")).Set();
-                var s = Online.Liste().Select(J.D).FirstOrDefault(x => J.S(x, "anahtar") == anahtar);
-                if (s != null && kosul(s)) return s;
-                Thread.Sleep(200);
-            }
-            throw new Exception(anahtar + " beklenen duruma gelmedi: " + J.Str(Online.Liste().Select(J.D).FirstOrDefault(x => J.S(x, "anahtar") == anahtar)));
-        }
 
         static long Adisyon(Dictionary<string, object> s) { return (long)J.Num(s, "ticketId"); }
 
@@ -91,7 +78,7 @@ namespace MimeroPOS.Client.Tests
                 "musteri", J.Obj("ad", "Ayşe", "soyad", "Yılmaz", "telefon", "05321234567"), "adres", J.Obj("sokak", "Gül Sk. 5", "il", "İstanbul"),
                 "satirlar", new List<object> { Satir("Adana Dürüm", 2, 150, "Acılı", "-Soğan"), Satir("Ayran (Büyük)", 1, 45), Satir("Künefe", 1, 90) });
             string k = _ty + "|" + J.S(J.ParseObj(Web.PostJson(_pk + "/siparis", g, 5000, null).Text), "id");
-            var s = Bekle(k, x => Adisyon(x) > 0);
+            var s = Ortam.Bekle(k, x => Adisyon(x) > 0);
             long t = Adisyon(s);
             Assert.Equal(1, Sql("SELECT COUNT(*) FROM Tickets").Select(r => Convert.ToInt32(r[0])).Single());
             var o = Sql("SELECT MenuItemName, PortionName, Quantity, OrderTags FROM Orders WHERE TicketId = @p0 ORDER BY Id", t);
@@ -108,7 +95,7 @@ namespace MimeroPOS.Client.Tests
 
             Online.EslesmeYerel(new List<Dictionary<string, object>> { J.Obj("anahtar", "ad:kunefe", "urunId", 3L, "urunAd", "Lahmacun", "porsiyon", "Normal") });
             var k2 = Ekle("ty", "restoran", Satir("Künefe", 1, 90));
-            long t2 = Adisyon(Bekle(k2, x => Adisyon(x) > 0));
+            long t2 = Adisyon(Ortam.Bekle(k2, x => Adisyon(x) > 0));
             Assert.Equal(3L, Sql("SELECT MenuItemId FROM Orders WHERE TicketId = @p0", t2)[0][0]);
         }
 
@@ -120,7 +107,7 @@ namespace MimeroPOS.Client.Tests
             var kasaIptal = Ekle("ty", "restoran", Satir("Ayran", 1, 30));
             var kapanan = Ekle("ty", "restoran", Satir("Kola", 1, 40));
             var kuryeli = Ekle("ty", "restoran", Satir("Kola", 1, 40));
-            var ids = new[] { teslim, platIptal, kasaIptal, kapanan, kuryeli }.ToDictionary(x => x, x => Adisyon(Bekle(x, s => Adisyon(s) > 0 && J.S(s, "durum") == "Picking")));
+            var ids = new[] { teslim, platIptal, kasaIptal, kapanan, kuryeli }.ToDictionary(x => x, x => Adisyon(Ortam.Bekle(x, s => Adisyon(s) > 0 && J.S(s, "durum") == "Picking")));
 
             Online.Islem(teslim, "teslim", 0);
             Web.PostJson(_pk + "/iptal", J.Obj("platform", "ys", "id", platIptal.Split('-')[1], "neden", "Müşteri vazgeçti"), 5000, null);
@@ -128,22 +115,22 @@ namespace MimeroPOS.Client.Tests
             Kasa(_mk + "/kasa/kapat", J.Obj("ticketId", ids[kapanan]));
             Kasa(_mk + "/kasa/kurye", J.Obj("ticketId", ids[kuryeli], "ad", "Ali Kurye"));
 
-            Bekle(kuryeli, s => J.S(s, "durum") == "Shipped");
-            Bekle(kapanan, s => J.S(s, "durum") == "Delivered");
-            Assert.Equal("İptal (restoran)", J.S(Bekle(kasaIptal, s => J.S(s, "durum") == "UnSupplied"), "durumTr"));
+            Ortam.Bekle(kuryeli, s => J.S(s, "durum") == "Shipped");
+            Ortam.Bekle(kapanan, s => J.S(s, "durum") == "Delivered");
+            Assert.Equal("İptal (restoran)", J.S(Ortam.Bekle(kasaIptal, s => J.S(s, "durum") == "UnSupplied"), "durumTr"));
             Assert.Equal("624", PlatformDurum(kasaIptal, "iptalNeden"));                 // "Kurye yok" → yoğun
             Assert.Equal("Delivered", PlatformDurum(kapanan)); Assert.Equal("Shipped", PlatformDurum(kuryeli));
-            for (int i = 0; i < 100 && Sql("SELECT IsClosed FROM Tickets WHERE Id = @p0", ids[teslim])[0][0].Equals(0L); i++) { ((AutoResetEvent)Ozel("_uyan")).Set(); Thread.Sleep(200); }
+            for (int i = 0; i < 100 && Sql("SELECT IsClosed FROM Tickets WHERE Id = @p0", ids[teslim])[0][0].Equals(0L); i++) { Ortam.Uyandir(); Thread.Sleep(200); }
             Assert.Equal("Trendyol Online|30", Sql("SELECT Name, Amount FROM Payments WHERE TicketId = @p0", ids[teslim]).Select(r => r[0] + "|" + r[1]).Single());
             Assert.Equal(1L, Sql("SELECT IsClosed FROM Tickets WHERE Id = @p0", ids[teslim])[0][0]);
-            for (int i = 0; i < 100 && !((string)Sql("SELECT TicketTags FROM Tickets WHERE Id = @p0", ids[platIptal])[0][0]).Contains("Online Durum"); i++) { ((AutoResetEvent)Ozel("_uyan")).Set(); Thread.Sleep(200); }
+            for (int i = 0; i < 100 && !((string)Sql("SELECT TicketTags FROM Tickets WHERE Id = @p0", ids[platIptal])[0][0]).Contains("Online Durum"); i++) { Ortam.Uyandir(); Thread.Sleep(200); }
             Assert.Contains("{\"TN\":\"Online Durum\",\"TV\":\"İPTAL — Yemeksepeti iptal etti (Müşteri vazgeçti)\"}", (string)Sql("SELECT TicketTags FROM Tickets WHERE Id = @p0", ids[platIptal])[0][0]);
 
             Online.IptalAyar(J.Obj("oto", false, "neden", "kapali"));                   // otomatik kapalı: elle seçilen neden
             var son = Ekle("ty", "restoran", Satir("Ayran", 1, 30));
-            long t = Adisyon(Bekle(son, s => Adisyon(s) > 0 && J.S(s, "durum") == "Picking"));
+            long t = Adisyon(Ortam.Bekle(son, s => Adisyon(s) > 0 && J.S(s, "durum") == "Picking"));
             Kasa(_mk + "/kasa/iptal", J.Obj("ticketId", t, "neden", "Kurye yok"));
-            Bekle(son, s => J.S(s, "durum") == "UnSupplied");
+            Ortam.Bekle(son, s => J.S(s, "durum") == "UnSupplied");
             Assert.Equal("622", PlatformDurum(son, "iptalNeden"));
         }
 
@@ -151,7 +138,7 @@ namespace MimeroPOS.Client.Tests
         public void Yazdirma_deneme_yeniden_gonderme_ve_gun_basi()
         {
             var k = Ekle("ty", "gelal", Satir("Ayran", 1, 30));
-            Bekle(k, s => Adisyon(s) > 0);
+            Ortam.Bekle(k, s => Adisyon(s) > 0);
             Assert.Equal("Hesap Yaz", J.S(Online.Islem(k, "yazdir", 0), "yazici"));
             Assert.Single(_kasa.Yazdirilanlar);
 
@@ -162,7 +149,7 @@ namespace MimeroPOS.Client.Tests
 
             Kasa(_mk + "/kasa/gun", J.Obj("acik", false));
             var g = Ekle("ty", "restoran", Satir("Kola", 1, 40));
-            Assert.Contains("gün başı yapılmamış", J.S(Bekle(g, s => J.S(s, "hata").Length > 0), "hata"));
+            Assert.Contains("gün başı yapılmamış", J.S(Ortam.Bekle(g, s => J.S(s, "hata").Length > 0), "hata"));
             Assert.Contains("gün başı yapılmamış", Assert.Throws<Exception>(() => Online.Islem(g, "yeniden", 0)).Message);
             Kasa(_mk + "/kasa/gun", J.Obj("acik", true));
             var y = Online.Islem(g, "yeniden", 0);

@@ -19,7 +19,7 @@ namespace MimeroPOS.Client.Tests
         public OnlineTests()
         {
             Ortam.Hazirla();
-            Ozel("_veri", null);
+            Ortam.Ozel("_veri", null);
             int port = Ortam.BosPort();
             _kok = "http://127.0.0.1:" + port;
             _sv = new Platformlar.PlatformSunucu(port); _sv.Start();
@@ -31,8 +31,6 @@ namespace MimeroPOS.Client.Tests
 
         public void Dispose() { Online.Durdur(); _sv.Stop(); }
 
-        static void Ozel(string ad, object v) { typeof(Online).GetField(ad, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, v); }
-        static object Ozel(string ad) { return typeof(Online).GetField(ad, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); }
 
         Dictionary<string, object> Platform(string yol, object govde = null)
         {
@@ -49,18 +47,6 @@ namespace MimeroPOS.Client.Tests
             return platform == "ty" ? _ty + "|" + id : platform.Substring(0, 1) + _ty + "|" + platform.ToUpperInvariant() + "-" + id;
         }
 
-        static Dictionary<string, object> Bekle(string anahtar, Func<Dictionary<string, object>, bool> kosul)
-        {
-            for (int i = 0; i < 100; i++)
-            {
-                ((AutoResetEvent)Ozel("_uyan")).Set();
-                var s = Online.Liste().Select(J.D).FirstOrDefault(x => J.S(x, "anahtar") == anahtar);
-                if (s != null && kosul(s)) return s;
-                Thread.Sleep(150);
-            }
-            throw new Exception(anahtar + " beklenen duruma gelmedi");
-        }
-
         string PlatformDurum(string anahtar)
         {
             string id = anahtar.Split('|')[1].Split('-').Last();
@@ -74,15 +60,15 @@ namespace MimeroPOS.Client.Tests
                 "adres", J.Obj("sokak", "Gül Sk. 5", "kat", "2", "daire", "4", "mahalle", "Moda", "ilce", "Kadıköy", "il", "İstanbul", "tarif", "Market yanı"), "ucret", 20, "indirim", 10, "not", "Zil yok");
             var ys = Ekle("ys", "platform", "online");
             var mg = Ekle("mg", "gelal", "kart");
-            var t = Bekle(ty, s => true);
+            var t = Ortam.Bekle(ty, s => true);
             Assert.Equal("Ayşe Yılmaz", J.S(t, "musteri")); Assert.Equal("0532 123 45 67", J.S(t, "telefon"));
             Assert.Equal("Gül Sk. 5, Kat 2 Daire 4, Moda Kadıköy / İstanbul", J.S(t, "adres")); Assert.Equal("Market yanı", J.S(t, "tarif"));
             Assert.Equal(340, J.Num(t, "tutar")); Assert.Equal(10, J.Num(t, "indirim")); Assert.Equal("Nakit", J.S(t, "odeme"));
             Assert.Equal("Restoran kuryesi", J.S(t, "teslimatTr")); Assert.Equal("Yeni", J.S(t, "durumTr"));
             Assert.Equal(new List<object> { "Acılı", "İstemiyor: Soğan" }, J.LL(J.Get(J.LL(J.Get(t, "kalemler"))[0], "secenekler")));
-            var y = Bekle(ys, s => true);
+            var y = Ortam.Bekle(ys, s => true);
             Assert.Equal("Online ödendi", J.S(y, "odeme")); Assert.Equal("Yemeksepeti kuryesi", J.S(y, "teslimatTr")); Assert.Equal(330, J.Num(y, "tutar"));
-            var m = Bekle(mg, s => true);
+            var m = Ortam.Bekle(mg, s => true);
             Assert.Equal("Kredi Kartı", J.S(m, "odeme")); Assert.Equal("gelal", J.S(m, "teslimat"));
             var bugun = J.D(J.Get(Online.Durum(), "bugun"));
             Assert.Equal(3, J.Num(bugun, "siparis")); Assert.Equal(1000, J.Num(bugun, "tutar"));
@@ -92,16 +78,16 @@ namespace MimeroPOS.Client.Tests
         public void Onay_yolda_teslim_ve_otomatik_kabul()
         {
             var ty = Ekle("ty", "restoran", "online");
-            Bekle(ty, s => J.S(s, "durum") == "Created");
+            Ortam.Bekle(ty, s => J.S(s, "durum") == "Created");
             Assert.Equal("Created", PlatformDurum(ty));
             Online.Islem(ty, "onayla", 0); Assert.Equal("Picking", PlatformDurum(ty));
             Online.Islem(ty, "yolda", 0); Assert.Equal("Shipped", PlatformDurum(ty));
             Online.Islem(ty, "teslim", 0); Assert.Equal("Delivered", PlatformDurum(ty));
-            Assert.Equal("Teslim edildi", J.S(Bekle(ty, s => true), "durumTr"));
+            Assert.Equal("Teslim edildi", J.S(Ortam.Bekle(ty, s => true), "durumTr"));
 
             Online.MagazaOto("y1", true);
             var ys = Ekle("ys", "restoran", "nakit");
-            Bekle(ys, s => J.S(s, "durum") == "Picking");
+            Ortam.Bekle(ys, s => J.S(s, "durum") == "Picking");
             Assert.Equal("ACCEPTED", PlatformDurum(ys));
         }
 
@@ -110,7 +96,7 @@ namespace MimeroPOS.Client.Tests
         {
             var ys = Ekle("ys", "restoran", "nakit");
             var ty = Ekle("ty", "platform", "online");
-            Bekle(ys, s => true); Bekle(ty, s => true);
+            Ortam.Bekle(ys, s => true); Ortam.Bekle(ty, s => true);
             Assert.Equal("İptal nedeni seçin.", Assert.Throws<Exception>(() => Online.Islem(ys, "iptal", 0)).Message);
             Assert.Equal("İptal nedeni seçin.", Assert.Throws<Exception>(() => Online.Islem(ty, "iptal", 2)).Message);
             Online.Islem(ys, "iptal", 2);
@@ -118,9 +104,9 @@ namespace MimeroPOS.Client.Tests
             Assert.Equal("CANCELLED", J.S(d, "durum")); Assert.Equal("ITEM_UNAVAILABLE", J.S(d, "iptalNeden"));
 
             Platform("/iptal", J.Obj("platform", "ty", "id", ty.Split('|')[1], "neden", "Müşteri vazgeçti"));
-            Assert.Equal("İptal (platform)", J.S(Bekle(ty, s => J.S(s, "durum") == "Cancelled"), "durumTr"));
+            Assert.Equal("İptal (platform)", J.S(Ortam.Bekle(ty, s => J.S(s, "durum") == "Cancelled"), "durumTr"));
 
-            Online.Durdur(); Ozel("_veri", null);       // yeniden başlatma: kayıt dosyadan okunur
+            Online.Durdur(); Ortam.Ozel("_veri", null);       // yeniden başlatma: kayıt dosyadan okunur
             Assert.Equal(2, Online.Liste().Count);
         }
 
@@ -129,7 +115,7 @@ namespace MimeroPOS.Client.Tests
         {
             var gel = Ekle("ty", "gelal", "online");
             var go = Ekle("ty", "platform", "online");
-            Bekle(gel, s => true); Bekle(go, s => true);
+            Ortam.Bekle(gel, s => true); Ortam.Bekle(go, s => true);
             Assert.Equal("Sipariş bulunamadı.", Assert.Throws<Exception>(() => Online.Islem("yok", "yolda", 0)).Message);
             Assert.Contains("kuryesi götürür", Assert.Throws<Exception>(() => Online.Islem(go, "teslim", 0)).Message);
             Assert.Contains("Gel-Al siparişi yola çıkmaz", Assert.Throws<Exception>(() => Online.Islem(gel, "yolda", 0)).Message);
@@ -152,10 +138,10 @@ namespace MimeroPOS.Client.Tests
             Online.MagazaCalisma("y1", "yogun", 5);
             var mg = J.LL(J.Get(Platform("/durum"), "magazalar")).Single(x => J.S(x, "id") == "y" + _ty);
             Assert.Equal("CLOSED", J.S(mg, "durum")); Assert.True(J.IsTrue(mg, "yogun"));
-            var magazalar = (Dictionary<string, object>)((Dictionary<string, object>)Ozel("_veri"))["magazalar"];
-            lock (Ozel("_kilit")) ((Dictionary<string, object>)magazalar["y1"])["kapaliBitis"] = J.NowMs() - 1000;   // süre doldu
+            var magazalar = (Dictionary<string, object>)((Dictionary<string, object>)Ortam.Ozel("_veri"))["magazalar"];
+            lock (Ortam.Ozel("_kilit")) ((Dictionary<string, object>)magazalar["y1"])["kapaliBitis"] = J.NowMs() - 1000;   // süre doldu
             for (int i = 0; i < 100 && J.S(J.LL(J.Get(Platform("/durum"), "magazalar")).Single(x => J.S(x, "id") == "y" + _ty), "durum") != "OPEN"; i++)
-            { ((AutoResetEvent)Ozel("_uyan")).Set(); Thread.Sleep(150); }
+            { Ortam.Uyandir(); Thread.Sleep(150); }
             Assert.Equal("acik", J.S(Online.Magazalar().Single(x => J.S(x, "id") == "y1"), "mod"));
         }
     }

@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
 using Alfa;
 using EldaTix;
 using Xunit;
@@ -22,6 +26,25 @@ namespace MimeroPOS.Client.Tests
             Environment.SetEnvironmentVariable("PROGRAMDATA", Path.Combine(d, "pd"));
             Db.Reset();
             return d;
+        }
+
+        /// <summary>Online'ın iç alanı (veri önbelleği, kilit, uyandırma sinyali).</summary>
+        public static object Ozel(string ad) { return typeof(Online).GetField(ad, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); }
+        public static void Ozel(string ad, object v) { typeof(Online).GetField(ad, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, v); }
+        public static void Uyandir() { ((AutoResetEvent)Ozel("_uyan")).Set(); }
+
+        /// <summary>Döngü uyandırılarak sipariş koşula gelene dek beklenir (en çok 30 sn).</summary>
+        public static Dictionary<string, object> Bekle(string anahtar, Func<Dictionary<string, object>, bool> kosul)
+        {
+            Dictionary<string, object> s = null;
+            for (int i = 0; i < 150; i++)
+            {
+                Uyandir();
+                s = Online.Liste().Select(J.D).FirstOrDefault(x => J.S(x, "anahtar") == anahtar);
+                if (s != null && kosul(s)) return s;
+                Thread.Sleep(200);
+            }
+            throw new Exception(anahtar + " beklenen duruma gelmedi: " + J.Str(s));
         }
 
         public static int BosPort()
