@@ -109,9 +109,12 @@ namespace Alfa
         }
 
         // ---------------------------------------------------------------- yazma
-        public static string Str(object o) { var sb = new StringBuilder(); Yaz(sb, o); return sb.ToString(); }
+        /// <summary>JSON metni; girintili: elle düzenlenen dosyalar için (config.json) satır satır.</summary>
+        public static string Str(object o, bool girintili = false) { var sb = new StringBuilder(); Yaz(sb, o, girintili ? 0 : -1); return sb.ToString(); }
 
-        static void Yaz(StringBuilder sb, object o)
+        static void Satir(StringBuilder sb, int g) { if (g >= 0) sb.Append('\n').Append(' ', 2 * g); }
+
+        static void Yaz(StringBuilder sb, object o, int g)
         {
             if (o == null || o is DBNull) { sb.Append("null"); return; }
             if (o is string) { MetinYaz(sb, (string)o); return; }
@@ -128,14 +131,17 @@ namespace Alfa
                 foreach (DictionaryEntry kv in (IDictionary)o)
                 {
                     if (!ilk) sb.Append(','); ilk = false;
-                    MetinYaz(sb, Convert.ToString(kv.Key, Inv)); sb.Append(':'); Yaz(sb, kv.Value);
+                    Satir(sb, g < 0 ? g : g + 1);
+                    MetinYaz(sb, Convert.ToString(kv.Key, Inv)); sb.Append(g < 0 ? ":" : ": "); Yaz(sb, kv.Value, g < 0 ? g : g + 1);
                 }
+                if (!ilk) Satir(sb, g);
                 sb.Append('}'); return;
             }
             if (o is IEnumerable)
             {
                 sb.Append('['); bool ilk = true;
-                foreach (object x in (IEnumerable)o) { if (!ilk) sb.Append(','); ilk = false; Yaz(sb, x); }
+                foreach (object x in (IEnumerable)o) { if (!ilk) sb.Append(','); ilk = false; Satir(sb, g < 0 ? g : g + 1); Yaz(sb, x, g < 0 ? g : g + 1); }
+                if (!ilk) Satir(sb, g);
                 sb.Append(']'); return;
             }
             MetinYaz(sb, Convert.ToString(o, Inv));

@@ -48,7 +48,7 @@ namespace Alfa
             {
                 var c = Read();
                 degistir(c);
-                Files.WriteAtomic(PathFile, J.Str(c));
+                Files.WriteAtomic(PathFile, J.Str(c, true));
             }
         }
     }

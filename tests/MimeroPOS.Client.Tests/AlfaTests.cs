@@ -23,6 +23,8 @@ namespace MimeroPOS.Client.Tests
             Assert.Equal("x", J.S(J.LL(J.Get(g, "liste"))[1]));
             Assert.NotNull(J.L(J.Get(J.D(J.LL(J.Get(g, "liste"))[2]), "ic")));
             Assert.Equal("\u00e7\t", J.S(J.Parse("\"\\u00e7\\t\"")));
+            Assert.Equal(J.Str(o), J.Str(J.ParseObj(J.Str(o, true))));             // config.json girintili yazılır
+            Assert.Contains("\n  \"adet\": 3", J.Str(o, true));
             Assert.Null(J.ParseObj("[1,2]"));
             Assert.Throws<FormatException>(() => J.Parse("{\"a\":1,}"));
         }

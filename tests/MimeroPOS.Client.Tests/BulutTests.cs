@@ -49,17 +49,26 @@ namespace MimeroPOS.Client.Tests
         public void Tunel_istegi_yerel_panelle_ayni_yaniti_verir()
         {
             Ortam.Hazirla();
-            var y = Tunel.Isle(J.Obj("method", "POST", "path", "/api/iptal-ayar", "body", J.Obj("neden", "yogun", "oto", false)));
-            Assert.True(J.IsTrue(y, "ok"));
-            Assert.Equal("yogun", J.S(J.Get(y, "body"), "neden"));
-            Assert.Equal("yogun", J.S(Cfg.Read(), "iptalNedeni"));
-            y = Tunel.Isle(J.Obj("method", "POST", "path", "/api/iptal-ayar", "body", "{\"neden\":\"uydurma\"}"));
-            Assert.Equal(400, J.Num(y, "status"));
-            Assert.Equal("Geçersiz iptal nedeni.", J.S(J.Get(y, "body"), "hata"));
-            Assert.Equal(404, J.Num(Tunel.Isle(J.Obj("path", "/api/yok?x=1")), "status"));
-            y = Tunel.Isle(J.Obj("path", "/musteri-ekrani"));
-            Assert.StartsWith("text/html", J.S(y, "tur"));
-            Assert.Contains("/api/musteri-ekrani/liste", Encoding.UTF8.GetString(Convert.FromBase64String(J.S(y, "veri"))));
+            int port = Ortam.BosPort();
+            Program.Opts["panelport"] = port.ToString();
+            Panel.Baslat();
+            try
+            {
+                var yerel = Web.Get("http://127.0.0.1:" + port + "/api/siparisler", 5000);
+                var y = Tunel.Isle(J.Obj("method", "GET", "path", "/api/siparisler"));
+                Assert.Equal(yerel.Status, (int)J.Num(y, "status")); Assert.Equal(yerel.Text, J.Str(J.Get(y, "body")));
+                var govde = J.Obj("anahtar", "yok|1", "islem", "onayla");
+                yerel = Web.PostJson("http://127.0.0.1:" + port + "/api/islem", govde, 5000, null);
+                y = Tunel.Isle(J.Obj("method", "POST", "path", "/api/islem", "body", govde));
+                Assert.Equal(400, yerel.Status); Assert.Equal(400, J.Num(y, "status")); Assert.False(J.IsTrue(y, "ok"));
+                Assert.Equal(yerel.Text, J.Str(J.Get(y, "body")));
+                y = Tunel.Isle(J.Obj("method", "POST", "path", "/api/iptal-ayar", "body", "{\"neden\":\"yogun\"}"));
+                Assert.Equal("yogun", J.S(Cfg.Read(), "iptalNedeni"));
+                y = Tunel.Isle(J.Obj("path", "/musteri-ekrani"));
+                Assert.StartsWith("text/html", J.S(y, "tur"));
+                Assert.Contains("/api/musteri-ekrani/liste", Encoding.UTF8.GetString(Convert.FromBase64String(J.S(y, "veri"))));
+            }
+            finally { Panel.Durdur(); Program.Opts.Remove("panelport"); }
         }
 
         [Fact]
