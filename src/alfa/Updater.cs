@@ -46,7 +46,7 @@ namespace Alfa
         }
 
         /// <summary>a, b'den yeniyse true (1.10 &gt; 1.9).</summary>
-        public static bool Yeni(string a, string b)
+        static bool Yeni(string a, string b)
         {
             Version x, y;
             if (!Version.TryParse(a ?? "", out x)) return false;
@@ -54,7 +54,7 @@ namespace Alfa
         }
 
         /// <summary>Değiştirilecek dosyalar: Never'dakiler ve Root dışına çıkanlar hariç.</summary>
-        public static List<string> Secilen(IEnumerable<string> adlar)
+        static List<string> Secilen(IEnumerable<string> adlar)
         {
             return adlar.Where(a => a.Length > 0 && !a.Contains("..") && !Path.IsPathRooted(a)
                 && !Never.Any(n => string.Equals(n, a.Replace('\\', '/'), StringComparison.OrdinalIgnoreCase))).ToList();

@@ -36,7 +36,10 @@ namespace MimeroPOS.Client.Tests
                 Assert.Contains(beklenen, metin);
 
             Fis.Onizle(Path.Combine(d, "onizle.png"));
-            Assert.True(new FileInfo(Path.Combine(d, "onizle.png")).Length > 1000);
+            int koyu = 0;                                                            // fişin yazıları: boş resimde hiç koyu nokta yok
+            using (var b = new System.Drawing.Bitmap(Path.Combine(d, "onizle.png")))
+                for (int x = 0; x < b.Width; x++) for (int y = 0; y < b.Height; y++) if (b.GetPixel(x, y).GetBrightness() < 0.5f) koyu++;
+            Assert.True(koyu > 500, "koyu nokta: " + koyu);
             Assert.ThrowsAny<Exception>(() => Fis.Yazdir(s, "OlmayanYazici", 1));
         }
 
