@@ -46,7 +46,8 @@ namespace Alfa
         {
             lock (_kilit)
             {
-                var c = Read();
+                // okunamayan dosyanın üzerine boş ayar yazılmaz: hata çağırana gider
+                var c = File.Exists(PathFile) ? J.ParseObj(Files.Read(PathFile)) ?? new Dictionary<string, object>() : new Dictionary<string, object>();
                 degistir(c);
                 Files.WriteAtomic(PathFile, J.Str(c, true));
             }

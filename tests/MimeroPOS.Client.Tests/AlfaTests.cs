@@ -16,6 +16,10 @@ namespace MimeroPOS.Client.Tests
             Assert.Equal("ABC12", J.S(c, "anahtar"));
             Assert.Equal("sunucu", J.S(c, "server"));
             Assert.Equal(2, J.Num(c, "fisKopya"));
+
+            Files.Write(Cfg.PathFile, "{\"server\":\"sunucu\",");                 // bozuk dosya: üzerine yazılmaz
+            Assert.ThrowsAny<System.Exception>(() => App.AnahtarYaz("xyz"));
+            Assert.Equal("{\"server\":\"sunucu\",", Files.Read(Cfg.PathFile));
         }
     }
 }

@@ -43,6 +43,17 @@ namespace MimeroPOS.Client.Tests
             Assert.ThrowsAny<Exception>(() => Fis.Yazdir(s, "OlmayanYazici", 1));
         }
 
+        [Fact]
+        public void Kapanan_kartin_zamanlayicisi_durur()
+        {
+            Ortam.Hazirla();                                                        // Xvfb (DISPLAY) gerekir: .ci/run
+            var tur = typeof(Bildirim).GetNestedType("Kart", BindingFlags.NonPublic);
+            var k = (System.Windows.Forms.Form)Activator.CreateInstance(tur, J.Obj("kanal", "Trendyol", "kod", "T1", "tutar", 10.0));
+            var t = (System.Windows.Forms.Timer)tur.GetField("_kapat", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(k);
+            k.Show(); Assert.True(t.Enabled);
+            k.Close(); Assert.False(t.Enabled);                                     // kullanıcı kapattı: iki dakikalık zamanlayıcı da biter
+        }
+
         static byte[] Wav() { var b = new byte[100]; Encoding.ASCII.GetBytes("RIFF").CopyTo(b, 0); Encoding.ASCII.GetBytes("WAVE").CopyTo(b, 8); return b; }
 
         [Fact]

@@ -18,6 +18,7 @@ namespace MimeroPOS.Client.Tests
 
         public OnlineTests()
         {
+            Environment.SetEnvironmentVariable("TZ", "Europe/Istanbul"); TimeZoneInfo.ClearCachedData();   // restoranın saat dilimi (UTC değil)
             Ortam.Hazirla();
             Ortam.Ozel("_veri", null);
             int port = Ortam.BosPort();
@@ -29,7 +30,7 @@ namespace MimeroPOS.Client.Tests
                 J.Obj("id", "m1", "ad", "MG", "platform", "mg", "magazaId", "m" + _ty, "ortam", _kok + "/mg", "apiKey", "k") }));
         }
 
-        public void Dispose() { Online.Durdur(); _sv.Stop(); }
+        public void Dispose() { Online.Durdur(); _sv.Stop(); Environment.SetEnvironmentVariable("TZ", null); TimeZoneInfo.ClearCachedData(); }
 
 
         Dictionary<string, object> Platform(string yol, object govde = null)
@@ -72,6 +73,8 @@ namespace MimeroPOS.Client.Tests
             Assert.Equal("Kredi Kartı", J.S(m, "odeme")); Assert.Equal("gelal", J.S(m, "teslimat"));
             var bugun = J.D(J.Get(Online.Durum(), "bugun"));
             Assert.Equal(3, J.Num(bugun, "siparis")); Assert.Equal(1000, J.Num(bugun, "tutar"));
+            var magaza = J.LL(J.Get(Online.Durum(), "magazalar")).Single(x => J.S(x, "ad") == "TY");
+            Assert.InRange(J.NowMs() - J.Num(magaza, "sonCekme"), 0, 60000);                  // son çekme UTC ms
         }
 
         [Fact]

@@ -390,7 +390,7 @@ namespace EldaTix
                     if (!object.ReferenceEquals(c, kapatLbl)) { c.Cursor = Cursors.Hand; c.Click += (a, b) => { try { Panel.Ac(); } catch { } Close(); }; }
                 Click += (a, b) => { try { Panel.Ac(); } catch { } Close(); };
                 Paint += (a, e) => e.Graphics.DrawRectangle(new Pen(renk, 2), 1, 1, Width - 2, Height - 2);
-                _kapat.Tick += (a, b) => Close(); _kapat.Start();
+                _kapat.Tick += (a, b) => Close(); _kapat.Start(); FormClosed += (a, b) => _kapat.Dispose();
             }
 
             private static byte[] ReadAll(Stream s)

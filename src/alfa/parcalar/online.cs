@@ -34,7 +34,7 @@ namespace EldaTix {
    foreach(var m in magListe) {
     string hata; lock(_magazaHata) _magazaHata.TryGetValue(m.Id, out hata);
     DateTime sonD; bool varSon = _sonCekme.TryGetValue(m.Id, out sonD);
-    magazalar.Add(J.Obj("ad",m.Ad,"aktif",m.Aktif,"sonCekme", varSon? (object)(long)(sonD-new DateTime(1970,1,1,0,0,0,DateTimeKind.Local)).TotalMilliseconds : null,"hata",hata??""));
+    magazalar.Add(J.Obj("ad",m.Ad,"aktif",m.Aktif,"sonCekme", varSon? (object)(long)(sonD.ToUniversalTime()-new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc)).TotalMilliseconds : null,"hata",hata??""));
    }
    // kasaya aktarilamayan (hatali) siparisler
    List<object> bekleyen = new List<object>();
