@@ -71,9 +71,10 @@ namespace MimeroPOS.Client.Tests
             Assert.Equal("Online ödendi", J.S(y, "odeme")); Assert.Equal("Yemeksepeti kuryesi", J.S(y, "teslimatTr")); Assert.Equal(330, J.Num(y, "tutar"));
             var m = Ortam.Bekle(mg, s => true);
             Assert.Equal("Kredi Kartı", J.S(m, "odeme")); Assert.Equal("gelal", J.S(m, "teslimat"));
-            var bugun = J.D(J.Get(Online.Durum(), "bugun"));
+            var durum = Online.Durum();
+            var bugun = J.D(J.Get(durum, "bugun"));
             Assert.Equal(3, J.Num(bugun, "siparis")); Assert.Equal(1000, J.Num(bugun, "tutar"));
-            var magaza = J.LL(J.Get(Online.Durum(), "magazalar")).Single(x => J.S(x, "ad") == "TY");
+            var magaza = J.LL(J.Get(durum, "magazalar")).Single(x => J.S(x, "ad") == "TY");
             Assert.InRange(J.NowMs() - J.Num(magaza, "sonCekme"), 0, 60000);                  // son çekme UTC ms
         }
 
