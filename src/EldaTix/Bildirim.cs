@@ -27,7 +27,7 @@ namespace EldaTix
         public static void Nabiz() { Interlocked.Exchange(ref _nabiz, J.NowMs()); }
         public static bool Canli { get { return J.NowMs() - Interlocked.Read(ref _nabiz) < 15000; } }
 
-        private static string Exe { get { var e = System.Reflection.Assembly.GetEntryAssembly().Location; return e; } }
+        private static string Exe { get { return System.Reflection.Assembly.GetEntryAssembly().Location; } }
 
         /// <summary>Zaten çalışmıyorsa arka planda başlat.</summary>
         public static void Baslat()
@@ -181,8 +181,8 @@ namespace EldaTix
         /// <summary>Gizli pencere: siparişleri yoklar, ses çalar, kart açar, otomatik fiş basar.</summary>
         private class Gozcu : Form
         {
-            private readonly Timer _t = new Timer { Interval = 3000 };
-            private readonly Timer _g = new Timer { Interval = 60000 };
+            private readonly Timer _yoklama = new Timer { Interval = 3000 };
+            private readonly Timer _surumDenetimi = new Timer { Interval = 60000 };
             private readonly List<Kart> _kartlar = new List<Kart>();
             private CiftEkran.Oturum _ekran;
             private DateTime _exeZaman;
@@ -199,9 +199,9 @@ namespace EldaTix
                 ShowInTaskbar = false; FormBorderStyle = FormBorderStyle.None;
                 Opacity = 0; Size = new Size(1, 1); StartPosition = FormStartPosition.Manual; Location = new Point(-2000, -2000);
                 CreateHandle();
-                _t.Tick += (s, e) => Yokla(); _t.Start(); _ekran = new CiftEkran.Oturum();
+                _yoklama.Tick += (s, e) => Yokla(); _yoklama.Start(); _ekran = new CiftEkran.Oturum();
                 try { _exeZaman = File.GetLastWriteTimeUtc(Bildirim.Exe); } catch { }
-                _g.Tick += (s, e) =>
+                _surumDenetimi.Tick += (s, e) =>
                 {
                     try
                     {
@@ -209,12 +209,12 @@ namespace EldaTix
                         {
                             Thread.Sleep(3000);
                             Process.Start(new ProcessStartInfo(Bildirim.Exe, "/bildirim /bekle") { UseShellExecute = false });
-                            _g.Stop(); Application.Exit();
+                            _surumDenetimi.Stop(); Application.Exit();
                         }
                     }
                     catch { }
                 };
-                _g.Start();
+                _surumDenetimi.Start();
 
                 if (Program.Opts.ContainsKey("deneme"))
                 {

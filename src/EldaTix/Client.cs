@@ -14,8 +14,7 @@ namespace EldaTix
         /// <summary>Hizmet adı (sc.exe / services.msc)</summary>
         public const string HizmetAdi = "EltaTec";
 
-        public static System.Collections.Generic.Dictionary<string, string> Opts
-            = new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public static Dictionary<string, string> Opts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public static string Opt(string k)
         {
@@ -68,13 +67,13 @@ namespace EldaTix
             try { App.Start(); }
             catch (Exception e) { Console.WriteLine("BAŞLATILAMADI: " + e); return 1; }
             Console.WriteLine("MimeroPOS Client " + App.Surum + " (konsol) — Ctrl+C ile durdurun");
-            System.Threading.Thread.Sleep(-1);
+            Thread.Sleep(Timeout.Infinite);
             return 0;
         }
 
         private static bool HizmetKurulu()
         {
-            try { foreach (var s in System.ServiceProcess.ServiceController.GetServices()) if (s.ServiceName == HizmetAdi) return true; }
+            try { foreach (var s in ServiceController.GetServices()) if (s.ServiceName == HizmetAdi) return true; }
             catch { }
             return false;
         }
@@ -92,7 +91,7 @@ namespace EldaTix
                 return p.ExitCode;
             };
 
-            if (!kur) { sc("stop " + HizmetAdi); System.Threading.Thread.Sleep(1500); return sc("delete " + HizmetAdi) == 0 ? 0 : 1; }
+            if (!kur) { sc("stop " + HizmetAdi); Thread.Sleep(1500); return sc("delete " + HizmetAdi) == 0 ? 0 : 1; }
 
             int code = sc("create " + HizmetAdi + " binPath= \"\\\"" + exe + "\\\"\" start= delayed-auto DisplayName= \"MimeroPOS Client\"");
             switch (code)
@@ -102,7 +101,8 @@ namespace EldaTix
                 case 1073 & 0xFF: /* Unix'te çıkış kodu 8 bit: 1073 → 49 */
                     sc("description " + HizmetAdi + " \"MimeroPOS Client - kasa programi modulleri (Online Siparisler ...). Panel: pos-bulut.example/client\"");
                     sc("failure " + HizmetAdi + " reset= 86400 actions= restart/5000/restart/10000/restart/30000");
-                    return sc("start " + HizmetAdi) == 0 ? 0 : 0;
+                    sc("start " + HizmetAdi);
+                    return 0;
                 default:
                     return code;
             }

@@ -7,7 +7,6 @@ using System.Drawing.Printing;
 using System.Globalization;
 using System.Linq;
 using Alfa;
-using JSON = Alfa.J;
 
 namespace EldaTix
 {
@@ -53,54 +52,54 @@ namespace EldaTix
         public static void Yazdir(Dictionary<string, object> s, string yazici, int kopya)
         {
             using (var f9 = new Font("Arial", 9f))
-            using (var bfV = new Font("Arial", 9f, FontStyle.Bold))
-            using (var dipF = new Font("Arial", 13f, FontStyle.Bold))
+            using (var kalinF = new Font("Arial", 9f, FontStyle.Bold))
+            using (var baslikF = new Font("Arial", 13f, FontStyle.Bold))
             using (var kucF = new Font("Arial", 7.5f))
             using (var topF = new Font("Arial", 12f, FontStyle.Bold))
             {
                 var l = new List<Satir>();
 
-                System.Action<string, Font, bool> T = (t, fnt, orta) =>
+                System.Action<string, Font, bool> ekle = (t, fnt, orta) =>
                 {
                     if (!string.IsNullOrEmpty(t)) l.Add(new Satir { Sol = t, F = fnt, Orta = orta });
                 };
                 System.Action cizgi = () => l.Add(new Satir { Cizgi = true });
 
-                T((JSON.IsTrue(s, "deneme") ? "DENEME · " : "") + JSON.S(s, "kanal").ToUpper(Tr), dipF, true);
-                T("Sipariş " + JSON.S(s, "kod")
-                    + (JSON.S(s, "no").Length > 0 && JSON.S(s, "no") != JSON.S(s, "kod") ? " · No " + JSON.S(s, "no") : ""), bfV, true);
-                long zaman = (long)JSON.NumOr(JSON.Get(s, "zaman"), 0);
-                T((zaman > 0
+                ekle((J.IsTrue(s, "deneme") ? "DENEME · " : "") + J.S(s, "kanal").ToUpper(Tr), baslikF, true);
+                ekle("Sipariş " + J.S(s, "kod")
+                    + (J.S(s, "no").Length > 0 && J.S(s, "no") != J.S(s, "kod") ? " · No " + J.S(s, "no") : ""), kalinF, true);
+                long zaman = (long)J.NumOr(J.Get(s, "zaman"), 0);
+                ekle((zaman > 0
                         ? new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)
                             .AddMilliseconds(zaman).ToLocalTime().ToString("dd.MM.yyyy HH:mm", Tr)
                         : DateTime.Now.ToString("dd.MM.yyyy HH:mm", Tr))
-                    + (JSON.S(s, "magaza").Length > 0 ? " · " + JSON.S(s, "magaza") : ""), f9, true);
+                    + (J.S(s, "magaza").Length > 0 ? " · " + J.S(s, "magaza") : ""), f9, true);
 
                 cizgi();
-                T(JSON.S(s, "musteri"), bfV, false);
-                T(JSON.S(s, "telefon") + (JSON.S(s, "pin").Length > 0 ? "  ·  arama kodu " + JSON.S(s, "pin") : ""), f9, false);
-                T(JSON.S(s, "adres"), f9, false);
-                if (JSON.S(s, "tarif").Length > 0) T("Tarif: " + JSON.S(s, "tarif"), kucF, false);
-                if (JSON.S(s, "notu").Length > 0) T("NOT: " + JSON.S(s, "notu"), bfV, false);
-                T(JSON.S(s, "odeme") + " · " + JSON.S(s, "teslimatTr"), f9, false);
+                ekle(J.S(s, "musteri"), kalinF, false);
+                ekle(J.S(s, "telefon") + (J.S(s, "pin").Length > 0 ? "  ·  arama kodu " + J.S(s, "pin") : ""), f9, false);
+                ekle(J.S(s, "adres"), f9, false);
+                if (J.S(s, "tarif").Length > 0) ekle("Tarif: " + J.S(s, "tarif"), kucF, false);
+                if (J.S(s, "notu").Length > 0) ekle("NOT: " + J.S(s, "notu"), kalinF, false);
+                ekle(J.S(s, "odeme") + " · " + J.S(s, "teslimatTr"), f9, false);
 
                 cizgi();
-                foreach (var k in JSON.LL(JSON.Get(s, "kalemler")).Select(JSON.DD).Where(x => x != null))
+                foreach (var k in J.LL(J.Get(s, "kalemler")).Select(J.DD).Where(x => x != null))
                 {
-                    double adet = JSON.Num(k, "adet"), fiyat = JSON.Num(k, "fiyat");
-                    l.Add(new Satir { Sol = adet.ToString("0.##", Tr) + " x " + JSON.S(k, "ad"),
-                                      Sag = Para(adet * fiyat), F = bfV });
-                    foreach (var o in JSON.LL(JSON.Get(k, "secenekler"))) T("   • " + JSON.S(o), kucF, false);
+                    double adet = J.Num(k, "adet"), fiyat = J.Num(k, "fiyat");
+                    l.Add(new Satir { Sol = adet.ToString("0.##", Tr) + " x " + J.S(k, "ad"),
+                                      Sag = Para(adet * fiyat), F = kalinF });
+                    foreach (var o in J.LL(J.Get(k, "secenekler"))) ekle("   • " + J.S(o), kucF, false);
                 }
 
                 cizgi();
-                l.Add(new Satir { Sol = "Ara toplam", Sag = Para(JSON.Num(s, "araToplam")), F = f9 });
-                if (JSON.Num(s, "indirim") > 0.009) l.Add(new Satir { Sol = "İndirim", Sag = "- " + Para(JSON.Num(s, "indirim")), F = f9 });
-                if (JSON.Num(s, "ucret") > 0.009) l.Add(new Satir { Sol = "Teslimat", Sag = Para(JSON.Num(s, "ucret")), F = f9 });
-                l.Add(new Satir { Sol = "TOPLAM", Sag = Para(JSON.Num(s, "tutar")), F = topF, Ara = 4f });
+                l.Add(new Satir { Sol = "Ara toplam", Sag = Para(J.Num(s, "araToplam")), F = f9 });
+                if (J.Num(s, "indirim") > 0.009) l.Add(new Satir { Sol = "İndirim", Sag = "- " + Para(J.Num(s, "indirim")), F = f9 });
+                if (J.Num(s, "ucret") > 0.009) l.Add(new Satir { Sol = "Teslimat", Sag = Para(J.Num(s, "ucret")), F = f9 });
+                l.Add(new Satir { Sol = "TOPLAM", Sag = Para(J.Num(s, "tutar")), F = topF, Ara = 4f });
 
                 cizgi();
-                T("MimeroPOS · kasa.example", kucF, true);
+                ekle("MimeroPOS · kasa.example", kucF, true);
 
                 for (int kopyaNo = 0; kopyaNo < Math.Max(1, Math.Min(3, kopya)); kopyaNo++)
                 {
@@ -110,7 +109,7 @@ namespace EldaTix
                         if (!string.IsNullOrEmpty(yazici)) pd.PrinterSettings.PrinterName = yazici;
                         if (!pd.PrinterSettings.IsValid)
                             throw new Exception("Yazıcı bulunamadı: " + (string.IsNullOrEmpty(yazici) ? "(varsayılan yazıcı yok)" : yazici));
-                        pd.DocumentName = "MimeroPOS " + JSON.S(s, "kanal") + " " + JSON.S(s, "kod");
+                        pd.DocumentName = "MimeroPOS " + J.S(s, "kanal") + " " + J.S(s, "kod");
                         pd.DefaultPageSettings.Margins = new Margins(6, 6, 6, 6);
 
                         int sayac = 0;
@@ -126,13 +125,13 @@ namespace EldaTix
                             {
                                 for (; sayac < l.Count; sayac++)
                                 {
-                                    var s2 = l[sayac];
+                                    var satir = l[sayac];
                                     float h;
-                                    if (s2.Cizgi) h = 8f;
+                                    if (satir.Cizgi) h = 8f;
                                     else
                                     {
-                                        float sagW = s2.Sag != null ? g.MeasureString(s2.Sag, s2.F).Width + 4f : 0f;
-                                        h = g.MeasureString(s2.Sol, s2.F, (int)Math.Max(40f, w - sagW)).Height;
+                                        float sagW = satir.Sag != null ? g.MeasureString(satir.Sag, satir.F).Width + 4f : 0f;
+                                        h = g.MeasureString(satir.Sol, satir.F, (int)Math.Max(40f, w - sagW)).Height;
                                     }
 
                                     if (y + h > alt && y > kenar.Top + 1)
@@ -141,24 +140,24 @@ namespace EldaTix
                                         return;
                                     }
 
-                                    if (s2.Cizgi)
+                                    if (satir.Cizgi)
                                     {
                                         using (var kalem = new Pen(Color.Black, 1f) { DashStyle = DashStyle.Dash })
                                             g.DrawLine(kalem, x0, y + 4f, x0 + w, y + 4f);
                                     }
-                                    else if (s2.Sag != null)
+                                    else if (satir.Sag != null)
                                     {
-                                        float sagW = g.MeasureString(s2.Sag, s2.F).Width + 4f;
-                                        g.DrawString(s2.Sol, s2.F, Brushes.Black, new RectangleF(x0, y, Math.Max(40f, w - sagW), h), sola);
-                                        g.DrawString(s2.Sag, s2.F, Brushes.Black, new RectangleF(x0, y, w, h), sagli);
+                                        float sagW = g.MeasureString(satir.Sag, satir.F).Width + 4f;
+                                        g.DrawString(satir.Sol, satir.F, Brushes.Black, new RectangleF(x0, y, Math.Max(40f, w - sagW), h), sola);
+                                        g.DrawString(satir.Sag, satir.F, Brushes.Black, new RectangleF(x0, y, w, h), sagli);
                                     }
                                     else
                                     {
-                                        g.DrawString(s2.Sol, s2.F, Brushes.Black, new RectangleF(x0, y, w, h),
-                                            s2.Orta ? ortali : sola);
+                                        g.DrawString(satir.Sol, satir.F, Brushes.Black, new RectangleF(x0, y, w, h),
+                                            satir.Orta ? ortali : sola);
                                     }
 
-                                    y += h + s2.Ara;
+                                    y += h + satir.Ara;
                                 }
                             }
                             e.HasMorePages = false;
@@ -187,12 +186,12 @@ namespace EldaTix
 
         public static Dictionary<string, object> Ornek()
         {
-            return JSON.Obj(new object[]
+            return J.Obj(new object[]
             {
                 "kanal", "Trendyol",
                 "kod", "DENEME-FIS",
                 "no", "",
-                "zaman", JSON.NowMs(),
+                "zaman", J.NowMs(),
                 "magaza", "Deneme",
                 "musteri", "Deneme Müşteri",
                 "telefon", "0500 000 00 00",
@@ -203,9 +202,9 @@ namespace EldaTix
                 "deneme", true,
                 "kalemler", new List<object>
                 {
-                    JSON.Obj(new object[] { "ad", "Lahmacun", "adet", 2d, "fiyat", 120d,
+                    J.Obj(new object[] { "ad", "Lahmacun", "adet", 2d, "fiyat", 120d,
                         "secenekler", new List<object> { "İstemiyor: Soğan" } }),
-                    JSON.Obj(new object[] { "ad", "Ayran", "adet", 1d, "fiyat", 30d,
+                    J.Obj(new object[] { "ad", "Ayran", "adet", 1d, "fiyat", 30d,
                         "secenekler", new List<object>() })
                 },
                 "araToplam", 270d,

@@ -13,7 +13,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Linq;
 using Microsoft.Win32;
-using EldaTix;
 
 namespace EldaTix
 {
@@ -147,8 +146,8 @@ namespace EldaTix
             {
                 List<Pos> canli = adli.Where(x => { string h = HizmetBul(x); return h != null && Calisiyor(h); }).ToList();
                 if (canli.Count == 1) return canli[0];
-                List<Pos> var = adli.Where(x => HizmetBul(x) != null).ToList();
-                if (var.Count == 1) return var[0];
+                List<Pos> kurulu = adli.Where(x => HizmetBul(x) != null).ToList();
+                if (kurulu.Count == 1) return kurulu[0];
             }
             if (!string.IsNullOrEmpty(ayar))
             {

@@ -29,13 +29,11 @@ namespace EldaTix
                     if (_komutlar != kom)
                     {
                         _komutlar = kom;
-                        ThreadPool.QueueUserWorkItem(_ => { Komutlar.Uygula(kom); DurumGonderSonra(); });
+                        ThreadPool.QueueUserWorkItem(_ => { Komutlar.Uygula(kom); Bulut.DurumGonderSonra(); });
                     }
                 }
             }
         }
-
-        static void DurumGonderSonra() { Bulut.DurumGonderSonra(); }
 
         public static void HepsiniDurdur()
         {

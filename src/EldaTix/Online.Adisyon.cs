@@ -12,29 +12,29 @@ namespace EldaTix
         static void OtoIlerlet(List<TrendyolMagaza> ml)
         {
             var ayar = Cfg.Read();
-            long dHazirlan = (long)J.NumOr(J.Get(ayar, "otoYolaDk"), 0);
-            var yalDk = (long)J.NumOr(J.Get(ayar, "otoTeslimDk"), 0);
-            if (dHazirlan <= 0 && yalDk <= 0) return;
-            long nm = J.NowMs();
+            long yolaDk = (long)J.NumOr(J.Get(ayar, "otoYolaDk"), 0);
+            var teslimDk = (long)J.NumOr(J.Get(ayar, "otoTeslimDk"), 0);
+            if (yolaDk <= 0 && teslimDk <= 0) return;
+            long simdi = J.NowMs();
             List<Dictionary<string, object>> adaylar;
             lock (_kilit) adaylar = Siparisler().Values.Select(J.D)
                 .Where(r => r != null && !J.IsTrue(r, "dur") && J.IsTrue(r, "kabul") && !Son(J.S(r, "durum")) && SiraNo(J.S(r, "durum")) >= 1).ToList();
             foreach (var r in adaylar)
             {
-                if (nm - (long)J.NumOr(J.Get(r, "sonDeneme"), 0) < 120000L) continue;
-                long aMs = (long)J.NumOr(J.Get(r, "kabulMs"), J.NumOr(J.Get(r, "olusmaMs"), nm));
-                string tTip = J.S(r, "teslimat"), dS = J.S(r, "durum");
+                if (simdi - (long)J.NumOr(J.Get(r, "sonDeneme"), 0) < 120000L) continue;
+                long kabulMs = (long)J.NumOr(J.Get(r, "kabulMs"), J.NumOr(J.Get(r, "olusmaMs"), simdi));
+                string teslimat = J.S(r, "teslimat"), durum = J.S(r, "durum");
                 string hedef = null;
-                if (tTip == "restoran")
+                if (teslimat == "restoran")
                 {
-                    if (dS != "Shipped" && dHazirlan > 0 && nm - aMs >= dHazirlan * 60000L) hedef = "Shipped";
-                    else if (dS == "Shipped" && yalDk > 0 && nm - (long)J.NumOr(J.Get(r, "yoldaMs"), aMs + dHazirlan * 60000L) >= yalDk * 60000L) hedef = "Delivered";
+                    if (durum != "Shipped" && yolaDk > 0 && simdi - kabulMs >= yolaDk * 60000L) hedef = "Shipped";
+                    else if (durum == "Shipped" && teslimDk > 0 && simdi - (long)J.NumOr(J.Get(r, "yoldaMs"), kabulMs + yolaDk * 60000L) >= teslimDk * 60000L) hedef = "Delivered";
                 }
-                else if (tTip == "gelal")
+                else if (teslimat == "gelal")
                 {
-                    if (yalDk > 0 && nm - aMs >= (dHazirlan + yalDk) * 60000L) hedef = "Delivered";
+                    if (teslimDk > 0 && simdi - kabulMs >= (yolaDk + teslimDk) * 60000L) hedef = "Delivered";
                 }
-                else if (dS == "Picking" && dHazirlan > 0 && nm - aMs >= dHazirlan * 60000L) hedef = "Invoiced";
+                else if (durum == "Picking" && yolaDk > 0 && simdi - kabulMs >= yolaDk * 60000L) hedef = "Invoiced";
                 if (hedef == null) continue;
                 var m = ml.FirstOrDefault(x => x.MagazaId == J.S(r, "magaza"));
                 if (m == null && !J.IsTrue(r, "deneme")) continue;
@@ -152,9 +152,9 @@ namespace EldaTix
         static Tuple<long, string> AdisyonAc(TrendyolMagaza m, Dictionary<string, object> r, Dictionary<string, object> p)
         {
             if (KasaYok) return Tuple.Create(-3L, "");
-            string etTip = Etiket(r);
-            long var = AdisyonBul(etTip);
-            if (var > 0) return Tuple.Create(var, AdisyonNo(var));
+            string paketEtiketi = Etiket(r);
+            long bulunan = AdisyonBul(paketEtiketi);
+            if (bulunan > 0) return Tuple.Create(bulunan, AdisyonNo(bulunan));
             if (!Samba.GunAcik()) throw new Exception("Kasa programında gün başı yapılmamış; gün başı yapılınca sipariş adisyona alınır.");
             var ayar = Ayar();
             string sv = Kanal(J.S(r, "uygulama"));
@@ -199,30 +199,30 @@ namespace EldaTix
                         if (!J.Finite(bf)) bf = J.Num(x, "price");
                         if (!J.Finite(bf)) bf = 0;
                         string urunAd = J.S(x, "name"), urunProd = J.S(x, "productId");
-                        var f_ = Eslestir(urunProd, urunAd) ?? OtomatikUrun(urunProd, urunAd, bf, m.Ad);
-                        if (f_ == null) EslesmeyenEkle(urunProd, urunAd, m.Ad, bf);
-                        long pid = f_ != null ? f_.Item1 : YedekUrun();
-                        string portion = f_ != null ? f_.Item2 : "";
-                        string oSql = "mutation m{x:addOrderToTerminalTicket(terminalId:" + Samba.GS(terminalId) + ",productId:" + pid + ",quantity:" + Samba.Num(mk) + ",enforceQuantity:true,price:" + Samba.Num(bf) + (portion.Length > 0 ? ",portion:" + Samba.GS(portion) : "") + "){orders{uid}}}";
+                        var eslesen = Eslestir(urunProd, urunAd) ?? OtomatikUrun(urunProd, urunAd, bf, m.Ad);
+                        if (eslesen == null) EslesmeyenEkle(urunProd, urunAd, m.Ad, bf);
+                        long pid = eslesen != null ? eslesen.Item1 : YedekUrun();
+                        string portion = eslesen != null ? eslesen.Item2 : "";
+                        string satirGql = "mutation m{x:addOrderToTerminalTicket(terminalId:" + Samba.GS(terminalId) + ",productId:" + pid + ",quantity:" + Samba.Num(mk) + ",enforceQuantity:true,price:" + Samba.Num(bf) + (portion.Length > 0 ? ",portion:" + Samba.GS(portion) : "") + "){orders{uid}}}";
                         Dictionary<string, object> eo;
-                        try { eo = Samba.Gql(oSql); }
+                        try { eo = Samba.Gql(satirGql); }
                         catch (UrunYok)
                         {
                             if (!Samba.UrunBellegiYenile()) throw;
                             Thread.Sleep(1200);
-                            eo = Samba.Gql(oSql);
+                            eo = Samba.Gql(satirGql);
                         }
                         var uid = J.S(J.DD(J.LL(J.Get(J.DD(J.Get(eo, "x")), "orders")).LastOrDefault()), "uid");
                         sayi++;
                         ara += Math.Round(mk * bf, 2);
                         var sec = Secenekler(x);
-                        var orderEd = new List<string>();
-                        if (f_ == null && urunAd.Length > 0) orderEd.Add("name:" + Samba.GS(J.Clip(urunAd, 100)));
-                        if (sec.Count > 0 && ayar.NotGrubu.Length > 0) orderEd.Add("orderTags:[" + string.Join(",", sec.Select(s => "{tagName:" + Samba.GS(ayar.NotGrubu) + ",tag:" + Samba.GS(J.Clip(s, 60)) + "}")) + "]");
+                        var satirDuzen = new List<string>();
+                        if (eslesen == null && urunAd.Length > 0) satirDuzen.Add("name:" + Samba.GS(J.Clip(urunAd, 100)));
+                        if (sec.Count > 0 && ayar.NotGrubu.Length > 0) satirDuzen.Add("orderTags:[" + string.Join(",", sec.Select(s => "{tagName:" + Samba.GS(ayar.NotGrubu) + ",tag:" + Samba.GS(J.Clip(s, 60)) + "}")) + "]");
                         else if (sec.Count > 0) kalan.Add(J.Clip(urunAd, 60) + ": " + string.Join(", ", sec));
-                        if (orderEd.Count > 0 && uid.Length > 0)
+                        if (satirDuzen.Count > 0 && uid.Length > 0)
                         {
-                            try { Samba.Gql("mutation m{x:updateOrderOfTerminalTicket(terminalId:" + Samba.GS(terminalId) + ",orderUid:" + Samba.GS(uid) + "," + string.Join(",", orderEd) + "){id}}"); }
+                            try { Samba.Gql("mutation m{x:updateOrderOfTerminalTicket(terminalId:" + Samba.GS(terminalId) + ",orderUid:" + Samba.GS(uid) + "," + string.Join(",", satirDuzen) + "){id}}"); }
                             catch (Exception en) { if (sec.Count > 0) kalan.Add(J.Clip(urunAd, 60) + ": " + string.Join(", ", sec)); Log.Write("[online] sipariş satırı düzenlenemedi: " + en.Message); }
                         }
                     }
@@ -272,7 +272,7 @@ namespace EldaTix
                     et("Arama Kodu", J.S(r, "pin"), 20);
                     et("Adres", J.S(r, "adres") + (J.S(r, "tarif").Length > 0 ? " · Tarif: " + J.S(r, "tarif") : ""), 400);
                     if (m.Ad.Length > 0) et("Mağaza", m.Ad, 60);
-                    et("Online Paket", etTip, 200);
+                    et("Online Paket", paketEtiketi, 200);
 
                     string ticketNote = J.Clip(sv.ToUpper(Tr) + " " + kod + " · " + TeslimatTr(tip, sv) + (J.S(r, "notu").Length > 0 ? " · " + J.S(r, "notu") : "") + (kalan.Count > 0 ? "\n" + string.Join("\n", kalan) : ""), 900);
                     Samba.Gql("mutation m{x:updateTerminalTicket(terminalId:" + Samba.GS(terminalId) + ",note:" + Samba.GS(ticketNote) + ",tags:[" + string.Join(",", etiket.ToArray()) + "],states:[{stateName:\"Kaynak\",state:" + Samba.GS(sv) + "}]){id}}");
@@ -284,7 +284,7 @@ namespace EldaTix
             // Kapanışın arka planda gerçekten işlenmesi birkaç saniye sürebiliyor;
             // adisyon hemen bulunamayabilir — birkaç kez, kısa aralıklarla oku.
             long yeni = 0;
-            for (int st = 0; st < 5 && yeni <= 0; st++) { if (st > 0) Thread.Sleep(800); yeni = AdisyonBul(etTip); }
+            for (int st = 0; st < 5 && yeni <= 0; st++) { if (st > 0) Thread.Sleep(800); yeni = AdisyonBul(paketEtiketi); }
             if (yeni <= 0) throw new KaydedildiBulunamadi();
             return Tuple.Create(yeni, AdisyonNo(yeni));
         }

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace EldaTix {
     public static partial class Online {
-        private static void Yansit(TrendyolMagaza m, System.Collections.Generic.Dictionary<string, object> r) {
+        private static void Yansit(TrendyolMagaza m, Dictionary<string, object> r) {
             long tid = (long)Alfa.J.NumOr(Alfa.J.Get(r, "ticketId"), 0);
             string durum = Alfa.J.S(r, "durum");
             if (tid <= 0 || !Son(durum) || Alfa.J.IsTrue(r, "yansidi")) return;
@@ -51,7 +51,7 @@ namespace EldaTix {
         }
 
         // TERSİNE YÖN — kasada adisyon iptal edilince sipariş de iptale gider
-        private static void Esitle(System.Collections.Generic.List<TrendyolMagaza> ml) {
+        private static void Esitle(List<TrendyolMagaza> ml) {
             var yarimGun = Alfa.J.NowMs() - 12 * 3600 * 1000;  // 12 saatten eski Delivered paketler denenmez
             List<Dictionary<string, object>> aktar;
             lock (_kilit) aktar = Siparisler().Values.Select(Alfa.J.D).Where(r => r != null && (long)Alfa.J.NumOr(Alfa.J.Get(r, "ticketId"), 0) > 0
@@ -83,17 +83,17 @@ namespace EldaTix {
             var adisyonlar = rows.ToDictionary(x => Alfa.Db.I(x[0]), x => x);
             foreach (var r in aktar) {
                 if (Alfa.J.NowMs() - (long)Alfa.J.NumOr(Alfa.J.Get(r, "sonDeneme"), 0) < 120000) continue;
-                object[] ad;
-                if (!adisyonlar.TryGetValue((long)Alfa.J.Num(Alfa.J.Get(r, "ticketId")), out ad)) continue;
+                object[] adisyon;
+                if (!adisyonlar.TryGetValue((long)Alfa.J.Num(Alfa.J.Get(r, "ticketId")), out adisyon)) continue;
                 // Adisyon durumunda iptal/iade VEYA tüm ürün satırları iade edildi.
                 var iptal = System.Text.RegularExpressions.Regex.IsMatch(
-                    Samba.S(ad[3]), "\"S\":\"(Cancelled|İptal|Iptal|İptal Edildi|Iade|İade|Refund|Void|Returned)\"", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                var odemeSay = Alfa.Db.I(ad[4]);
-                var iadeSay = Alfa.Db.I(ad[5]);
+                    Samba.S(adisyon[3]), "\"S\":\"(Cancelled|İptal|Iptal|İptal Edildi|Iade|İade|Refund|Void|Returned)\"", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                var satirSay = Alfa.Db.I(adisyon[4]);
+                var iadeSay = Alfa.Db.I(adisyon[5]);
                 var teslim = Alfa.J.S(r, "durum") == "Delivered";
-                if (iptal || (odemeSay > 0 && iadeSay == odemeSay)) {
+                if (iptal || (satirSay > 0 && iadeSay == satirSay)) {
                     if (teslim) lock (_kilit) { r["iptalDenendi"] = true; _kirli = true; }  // sonsuz tetikleme olmasın
-                    var metin = IptalMetni(Samba.S(ad[3]), System.Net.WebUtility.HtmlDecode(Samba.S(ad[6])), Samba.S(ad[7]));
+                    var metin = IptalMetni(Samba.S(adisyon[3]), System.Net.WebUtility.HtmlDecode(Samba.S(adisyon[6])), Samba.S(adisyon[7]));
                     if (Alfa.J.IsTrue(r, "deneme")) {
                         lock (_kilit) { r["durum"] = "UnSupplied"; r["hata"] = ""; r["iptalNeden"] = IptalNedenAd(IptalNedenKod(metin)); _kirli = true; }
                         Alfa.Log.Write("[online] " + Alfa.J.S(r, "kod") + " (deneme) kasada iptal edildi → yerelde iptal (platforma gönderilmedi, neden: " + IptalNedenAd(IptalNedenKod(metin)) + ").");
@@ -127,17 +127,17 @@ namespace EldaTix {
                 }
                 // İptal yoksa kasadaki ilerlemeyi (adisyon kapandı / kurye atandı) platforma ileri yönde yansıt.
                 if (teslim) continue;
-                var kapali = Alfa.Db.I(ad[1]) == 1;
-                var kuryeli = Alfa.Db.I(ad[2]) > 0 || System.Text.RegularExpressions.Regex.IsMatch(Samba.S(ad[3]), "\"Yolda\"", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                var kapali = Alfa.Db.I(adisyon[1]) == 1;
+                var kuryeli = Alfa.Db.I(adisyon[2]) > 0 || System.Text.RegularExpressions.Regex.IsMatch(Samba.S(adisyon[3]), "\"Yolda\"", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 var teslimat = Alfa.J.S(r, "teslimat");
                 var durum = Alfa.J.S(r, "durum");
-                string egit = null;
-                if (teslimat == "restoran") egit = kapali ? "Delivered" : (kuryeli ? "Shipped" : null);
-                else if (teslimat == "gelal") egit = kapali ? "Delivered" : null;  // gel-al: Yolda YOK
-                else if (kapali && SiraNo(durum) < 2) egit = "Invoiced";  // platform kuryesi: hazır adımını biz kapatırız
-                if (egit != null && SiraNo(durum) < SiraNo(egit)) {
+                string hedef = null;
+                if (teslimat == "restoran") hedef = kapali ? "Delivered" : (kuryeli ? "Shipped" : null);
+                else if (teslimat == "gelal") hedef = kapali ? "Delivered" : null;  // gel-al: Yolda YOK
+                else if (kapali && SiraNo(durum) < 2) hedef = "Invoiced";  // platform kuryesi: hazır adımını biz kapatırız
+                if (hedef != null && SiraNo(durum) < SiraNo(hedef)) {
                     var mg = ml.FirstOrDefault(x => x.MagazaId == Alfa.J.S(r, "magaza"));
-                    if (mg != null || Alfa.J.IsTrue(r, "deneme")) try { Ilerlet(mg, r, egit); }
+                    if (mg != null || Alfa.J.IsTrue(r, "deneme")) try { Ilerlet(mg, r, hedef); }
                     catch (TrendyolHata te) {
                         var not = Kanal(Alfa.J.S(r, "uygulama")) + " tarafına bildirilemedi: " + te.Message;
                         lock (_kilit) { r["hata"] = not; r["sonDeneme"] = Alfa.J.NowMs(); if (!te.Gecici) r["dur"] = true; _kirli = true; }
@@ -218,11 +218,11 @@ namespace EldaTix {
                 "secenekler", IptalSecenekleri.Select(x => Alfa.J.Obj("kod", x[0], "ad", x[1])).ToList());
         }
 
-        private static void IptalGonder(TrendyolMagaza m, System.Collections.Generic.Dictionary<string, object> r, int neden) {
+        private static void IptalGonder(TrendyolMagaza m, Dictionary<string, object> r, int neden) {
             var platform = m != null ? m.Platform : Platform(r);
             // Trendyol: iptal edilmemiş kalemlerin packageItemId listesiyle iptal
             if (platform == "ty") {
-                var parcalar = new System.Collections.Generic.List<object>();
+                var parcalar = new List<object>();
                 try {
                     foreach (var ham in Alfa.J.LL(Alfa.J.Get(Alfa.J.ParseObj(Alfa.J.S(r, "ham")), "lines")).Select(Alfa.J.DD))
                         foreach (var d in Alfa.J.LL(Alfa.J.Get(ham, "items")).Select(Alfa.J.DD))
@@ -236,7 +236,7 @@ namespace EldaTix {
             YsMigros.Iptal(m, r, neden);
         }
 
-        private static void Ilerlet(TrendyolMagaza m, System.Collections.Generic.Dictionary<string, object> r, string hedef) {
+        private static void Ilerlet(TrendyolMagaza m, Dictionary<string, object> r, string hedef) {
             var pkt = Alfa.J.S(r, "paket");
             var teslimat = Alfa.J.S(r, "teslimat");
             var platform = m != null ? m.Platform : Platform(r);  // Esitle deneme modunda m=null geçer

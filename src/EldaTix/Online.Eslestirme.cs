@@ -28,9 +28,9 @@ namespace EldaTix
             if (Dolu(J.S(adr, "floor"))) parcalar.Add("Kat " + J.S(adr, "floor").Trim());
             if (Dolu(J.S(adr, "doorNumber"))) parcalar.Add("Daire " + J.S(adr, "doorNumber").Trim());
             if (parcalar.Count > 0) satirlar.Add(string.Join(" ", parcalar));
-            var konum3 = new[] { J.S(adr, "neighborhood"), J.S(adr, "district") }.Where(Dolu).Select(x => x.Trim()).ToList();
-            string iller = Dolu(J.S(adr, "city")) ? J.S(adr, "city").Trim() : "";
-            if (konum3.Count > 0 || iller.Length > 0) satirlar.Add(string.Join(" ", konum3) + (iller.Length > 0 ? (konum3.Count > 0 ? " / " : "") + iller : ""));
+            var semtIlce = new[] { J.S(adr, "neighborhood"), J.S(adr, "district") }.Where(Dolu).Select(x => x.Trim()).ToList();
+            string il = Dolu(J.S(adr, "city")) ? J.S(adr, "city").Trim() : "";
+            if (semtIlce.Count > 0 || il.Length > 0) satirlar.Add(string.Join(" ", semtIlce) + (il.Length > 0 ? (semtIlce.Count > 0 ? " / " : "") + il : ""));
 
             string tarif = Dolu(J.S(adr, "addressDescription")) ? J.S(adr, "addressDescription").Trim() : "";
             string tel = Dolu(J.S(adr, "phone")) ? Tel(J.S(adr, "phone")) : "";
@@ -99,14 +99,14 @@ namespace EldaTix
                 foreach (var r in Samba.Q("SELECT f.Name FROM EntityCustomFields f INNER JOIN EntityTypes et ON et.Id = f.EntityTypeId WHERE et.Name = " + Samba.Lit(a.MusteriTipi)))
                     a.MusteriAlanlari.Add(Samba.S(r[0]));
             a.OdemeOnline = Samba.Sec(Samba.Adlar("PaymentTypes"), Sa("odemeOnline"), "trendyol|trend.?online|^ty.?online");
-            var okalem = new List<string>();
-            try { okalem = Samba.Q("SELECT Name FROM CalculationTypes WHERE CalculationMethod IN (2, 3) ORDER BY Id").Select(x => Samba.S(x[0])).ToList(); } catch { }
-            a.Iskonto = Samba.Sec(okalem, Sa("iskonto"), "(trendyol|online).*(iskonto|indirim)|(iskonto|indirim).*(trendyol|online)");
-            a.Teslimat = Samba.Sec(okalem, Sa("teslimat"), "(trendyol|online).*(teslimat|kurye|getirme)|(teslimat|kurye).*(ücret|ucret)");
-            var notLst = new List<string>(); try { notLst = Samba.Adlar("OrderTagGroups"); } catch { }
-            a.NotGrubu = Samba.Sec(notLst, Sa("notGrubu").Length > 0 ? Sa("notGrubu") : "Ürün Notu", "^online not|^sipariş notu$");
-            var basilanar = new List<string>(); try { basilanar = Samba.Adlar("PrintJobs"); } catch { }
-            a.Yazdirma = Samba.Sec(basilanar, Sa("yazdirma"), "^hesap yaz$|^print bill$|^adisyon yazd|^fiş yazd|^hesap yazd");
+            var hesapTipleri = new List<string>();
+            try { hesapTipleri = Samba.Q("SELECT Name FROM CalculationTypes WHERE CalculationMethod IN (2, 3) ORDER BY Id").Select(x => Samba.S(x[0])).ToList(); } catch { }
+            a.Iskonto = Samba.Sec(hesapTipleri, Sa("iskonto"), "(trendyol|online).*(iskonto|indirim)|(iskonto|indirim).*(trendyol|online)");
+            a.Teslimat = Samba.Sec(hesapTipleri, Sa("teslimat"), "(trendyol|online).*(teslimat|kurye|getirme)|(teslimat|kurye).*(ücret|ucret)");
+            var notGruplari = new List<string>(); try { notGruplari = Samba.Adlar("OrderTagGroups"); } catch { }
+            a.NotGrubu = Samba.Sec(notGruplari, Sa("notGrubu").Length > 0 ? Sa("notGrubu") : "Ürün Notu", "^online not|^sipariş notu$");
+            var yazdirmaIsleri = new List<string>(); try { yazdirmaIsleri = Samba.Adlar("PrintJobs"); } catch { }
+            a.Yazdirma = Samba.Sec(yazdirmaIsleri, Sa("yazdirma"), "^hesap yaz$|^print bill$|^adisyon yazd|^fiş yazd|^hesap yazd");
             return _pa = a;
         }
 

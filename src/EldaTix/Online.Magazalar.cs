@@ -212,7 +212,7 @@ namespace EldaTix
                 if (bitis > 0 && simdi >= bitis)
                 {
                     string ck = "ac|" + m.Id;
-                    if (_calOku.TryGetValue(ck, out var ack) && (DateTime.UtcNow - ack).TotalSeconds < 30) continue;
+                    if (_calOku.TryGetValue(ck, out var son) && (DateTime.UtcNow - son).TotalSeconds < 30) continue;
                     _calOku[ck] = DateTime.UtcNow;
                     try { CalismaYaz(m, "acik", 0); Alfa.Log.Write("[online] " + m.Ad + ": yoğunluk süresi bitti, mağaza açıldı");
                         Bulut.Olay("bilgi", PlatformAd(m.Platform) + " " + m.Ad + ": yoğunluk bitti, mağaza açıldı"); }
@@ -353,7 +353,7 @@ namespace EldaTix
             var pay = J.DD(J.Get(p, "payment"));
             string tip = J.S(pay, "paymentType").ToUpperInvariant();
             if (!tip.Contains("ON_DELIVERY") || teslimat == "trendyol") return "online";
-            string metin = (Alfa.J.Str(J.Get(pay, "onDelivery")) + " " + Alfa.J.Str(J.Get(pay, "mealCard"))).ToUpperInvariant();
+            string metin = (J.Str(J.Get(pay, "onDelivery")) + " " + J.Str(J.Get(pay, "mealCard"))).ToUpperInvariant();
             if (Regex.IsMatch(metin, "SODEXO|PLUXEE")) return "Sodexo";
             if (metin.Contains("MULTINET")) return "Multinet";
             if (metin.Contains("EDENRED")) return "Ticket Restaurant";

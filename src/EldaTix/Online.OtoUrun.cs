@@ -29,9 +29,9 @@ namespace EldaTix
                 if (uPor != null) sc = Math.Max(sc, Benzerlik(ad, u.Ad + " " + uPor));
                 if (sc >= 0.45) s.Add(Tuple.Create(sc, u, uPor ?? pU.FirstOrDefault() ?? ""));
             }
-            var kOn = Kelimeler(ad);
+            var kelimeler = Kelimeler(ad);
             var sirali = s.OrderByDescending(x => Math.Round(x.Item1 * 100))
-                          .ThenBy(x => Kelimeler(x.Item2.Ad).Count(w => !kOn.Contains(w)))
+                          .ThenBy(x => Kelimeler(x.Item2.Ad).Count(w => !kelimeler.Contains(w)))
                           .ThenBy(x => Math.Abs(x.Item2.Norm.Length - n.Length))
                           .Take(Math.Max(adet, 2)).ToList();
             return sirali.Take(adet).Select((x, i) => (object)J.Obj("urunId", x.Item2.Id, "urunAd", x.Item2.Ad, "porsiyon", x.Item3, "grup", x.Item2.Grup, "puan", Math.Round(x.Item1 * 100),
@@ -41,17 +41,17 @@ namespace EldaTix
         public static Dictionary<string, object> EslesmeBilgi()
         {
             var en = new List<KeyValuePair<string, object>>();
-            Dictionary<string, object> esV;
-            lock (_kilit) { en = J.D(Veri()["eslesmeyen"]).ToList(); esV = new Dictionary<string, object>(_eslesme); }
+            Dictionary<string, object> eslesme;
+            lock (_kilit) { en = J.D(Veri()["eslesmeyen"]).ToList(); eslesme = new Dictionary<string, object>(_eslesme); }
             List<object> menu;
             try { menu = Urunler().Where(u => !u.Grup.Equals("Online", StringComparison.OrdinalIgnoreCase)).OrderBy(u => u.Grup).ThenBy(u => u.Ad)
                     .Select(u => (object)J.Obj("id", u.Id, "ad", u.Ad, "grup", u.Grup, "porsiyonlar", u.Por.Cast<object>().ToList())).ToList(); }
             catch (Exception ex) { throw new Exception("Kasa programının ürün listesi okunamadı: " + ex.Message); }
-            var esliyor = en.Select(kv => new { anahtar = kv.Key, e = J.D(kv.Value) }).Where(x => x.e != null && !esV.ContainsKey(x.anahtar))
+            var eslesmeyenler = en.Select(kv => new { anahtar = kv.Key, e = J.D(kv.Value) }).Where(x => x.e != null && !eslesme.ContainsKey(x.anahtar))
                 .OrderByDescending(x => J.NumOr(J.Get(x.e, "son"), 0)).Take(300)
                 .Select(x => (object)J.Obj("anahtar", x.anahtar, "ad", J.S(x.e, "ad"), "magaza", J.S(x.e, "magaza"), "sayi", (long)J.NumOr(J.Get(x.e, "sayi"), 0), "son", (long)J.NumOr(J.Get(x.e, "son"), 0),
                     "oneri", Oneriler(J.S(x.e, "ad"), 3))).ToList();
-            var esli = esV.Select(kv => new { anahtar = kv.Key, e = J.D(kv.Value) }).Where(x => x.e != null).Select(x =>
+            var esli = eslesme.Select(kv => new { anahtar = kv.Key, e = J.D(kv.Value) }).Where(x => x.e != null).Select(x =>
             {
                 long id = (long)J.NumOr(J.Get(x.e, "urunId"), 0);
                 bool kasadaOk = Urunler().Any(u => u.Id == id);
@@ -62,12 +62,12 @@ namespace EldaTix
             lock (_kilit)
             {
                 var oto = J.D(J.Get(Veri(), "otoUrun")) ?? new Dictionary<string, object>();
-                otomatik = oto.Where(kv => !esV.ContainsKey(kv.Key)).Select(kv => new { anahtar = kv.Key, e = J.D(kv.Value) }).Where(x => x.e != null)
+                otomatik = oto.Where(kv => !eslesme.ContainsKey(kv.Key)).Select(kv => new { anahtar = kv.Key, e = J.D(kv.Value) }).Where(x => x.e != null)
                     .OrderByDescending(x => J.NumOr(J.Get(x.e, "zaman"), 0)).Take(300)
                     .Select(x => (object)J.Obj("anahtar", x.anahtar, "ad", J.S(x.e, "ad"), "tur", J.S(x.e, "tur"), "urunId", (long)J.NumOr(J.Get(x.e, "urunId"), 0), "urunAd", J.S(x.e, "urunAd"),
                         "porsiyon", J.S(x.e, "porsiyon"), "magaza", J.S(x.e, "magaza"), "puan", J.Get(x.e, "puan"), "zaman", (long)J.NumOr(J.Get(x.e, "zaman"), 0))).ToList();
             }
-            return J.Obj("eslesmeyen", esliyor, "eslesmis", esli, "otomatik", otomatik, "menu", menu, "ayar", UrunAyar(null));
+            return J.Obj("eslesmeyen", eslesmeyenler, "eslesmis", esli, "otomatik", otomatik, "menu", menu, "ayar", UrunAyar(null));
         }
 
         public static void EslesmeYerel(List<Dictionary<string, object>> liste)
@@ -167,7 +167,7 @@ namespace EldaTix
                 oto[k] = J.Obj("ad", ad, "tur", tur, "urunId", urunId, "urunAd", urunAd, "porsiyon", por, "magaza", magaza, "puan", puan, "zaman", J.NowMs());
                 var en = J.D(Veri()["eslesmeyen"]); if (en != null) en.Remove(k);
                 if (oto.Count > 500)
-                    foreach (var en2 in oto.OrderBy(x => J.NumOr(J.Get(J.D(x.Value), "zaman"), 0)).Take(oto.Count - 500).Select(x => x.Key).ToList()) oto.Remove(en2);
+                    foreach (var eski in oto.OrderBy(x => J.NumOr(J.Get(J.D(x.Value), "zaman"), 0)).Take(oto.Count - 500).Select(x => x.Key).ToList()) oto.Remove(eski);
                 _kirli = true;
             }
         }

@@ -219,19 +219,19 @@ namespace EldaTix
                 lines.Add(l); sira++;
             }
             string oid = onek + "TEST-" + now;
-            var yemekseps = J.Obj("id", oid, "storeId", m.MagazaId, "packageStatus", "Created", "orderCode", kod,
+            var paket = J.Obj("id", oid, "storeId", m.MagazaId, "packageStatus", "Created", "orderCode", kod,
                 "orderNumber", "TEST" + (now % 1000000), "packageCreationDate", now, "deliveryType", "STORE",
                 "storePickupSelected", false, "customer", J.Obj("firstName", "DENEME", "lastName", "Müşteri"),
                 "address", J.Obj("address1", "Deneme Mahallesi, Deneme Sokak No: 1", "floor", "1", "doorNumber", "1", "district", "Merkez", "addressDescription", "Deneme siparişidir", "phone", "05000000000"),
                 "customerNote", "MimeroPOS test siparişi", "totalPrice", Math.Round(toplam, 2), "totalDeliveryPrice", 0,
                 "payment", J.Obj("paymentType", "ONLINE"), "userInformation", J.Obj("appName", uyg), "lines", lines);
             bool oto = EffOto(m);
-            var rec = Ayikla(yemekseps);
+            var rec = Ayikla(paket);
             rec["magaza"] = m.MagazaId; rec["paket"] = oid; rec["uygulama"] = uyg;
             rec["platform"] = plt;
             rec["durum"] = oto ? "Picking" : "Created"; rec["olusmaMs"] = now;
             rec["ticketId"] = 0L; rec["deneme"] = true;
-            rec["ham"] = J.Str(yemekseps);
+            rec["ham"] = J.Str(paket);
             string anahtar = m.MagazaId + "|" + oid;
             lock (_kilit) { Siparisler()[anahtar] = rec; _kirli = true; }
             if (!oto)
@@ -242,7 +242,7 @@ namespace EldaTix
             }
             // Adisyonu aç (kasa programı yokken → -3).
             Tuple<long, string> t;
-            try { t = AdisyonAc(m, rec, yemekseps); }
+            try { t = AdisyonAc(m, rec, paket); }
             catch (Exception e) { lock (_kilit) { rec["hata"] = "Adisyon açılamadı: " + e.Message; if (e is KaydedildiBulunamadi) rec["ticketId"] = -2L; _kirli = true; } Kaydet(); throw; }
             lock (_kilit) { rec["ticketId"] = t.Item1; rec["ticketNo"] = t.Item2; _kirli = true; }
             Kaydet();

@@ -298,7 +298,7 @@ namespace EldaTix
                 if (q.Path == "/api/test" && q.Method == "POST") { var g = q.JsonBody(1000000); s.Json(200, Online.TestSiparis(J.S(g, "magaza"))); return; }
                 if (q.Path == "/api/magazalar") { s.Json(200, J.Obj("magazalar", Online.Magazalar())); return; }
                 if (q.Path == "/api/magaza" && q.Method == "POST") { var g = q.JsonBody(1000000); s.Json(200, Online.MagazaCalisma(J.S(g, "id"), J.S(g, "mod"), (int)J.NumOr(J.Get(g, "dakika"), 30))); return; }
-                if (q.Path == "/api/magaza-oto" && q.Method == "POST") { var g = q.JsonBody(1000000); var oto = Online.MagazaOto(J.S(g, "id"), J.IsTrue(g, "acik")); s.Json(200, oto); return; }
+                if (q.Path == "/api/magaza-oto" && q.Method == "POST") { var g = q.JsonBody(1000000); s.Json(200, Online.MagazaOto(J.S(g, "id"), J.IsTrue(g, "acik"))); return; }
                 if (q.Path == "/api/iptal-ayar") { s.Json(200, Online.IptalAyar(q.Method == "POST" ? q.JsonBody(1000000) : null)); return; }
                 if (q.Path == "/api/kasa-durum") { s.Json(200, Kasa.Durum()); return; }
                 if (q.Path == "/api/islem-ayar") { s.Json(200, IslemAyar(q.Method == "POST" ? q.JsonBody(1000000) : null)); return; }
