@@ -14,8 +14,8 @@ namespace EldaTix
             Dictionary<string, object> p, string k)
         {
             long tid = (long)J.NumOr(J.Get(r, "ticketId"), 0);
-            bool yedekProg = J.S(r, "durum") == "Created" && !EffOto(m) && !J.IsTrue(r, "kabul");
-            if (tid == 0 && !Son(J.S(r, "durum")) && !yedekProg)
+            bool onayBekliyor = J.S(r, "durum") == "Created" && !OtoKabulAcik(m) && !J.IsTrue(r, "kabul");
+            if (tid == 0 && !Son(J.S(r, "durum")) && !onayBekliyor)
             {
                 try
                 {
@@ -58,7 +58,7 @@ namespace EldaTix
             {
                 if (tid > 0 || tid == -3)
                 {
-                    if (EffOto(m) && !J.IsTrue(r, "kabul") && !sonDenendi)
+                    if (OtoKabulAcik(m) && !J.IsTrue(r, "kabul") && !sonDenendi)
                     {
                         try
                         {
@@ -161,7 +161,7 @@ namespace EldaTix
             Sonra(m, r, p, key);
         }
 
-        private static bool EffOto(TrendyolMagaza m)
+        private static bool OtoKabulAcik(TrendyolMagaza m)
         {
             Dictionary<string, object> s;
             lock (_kilit) { s = MagazaVeri(m.Id); }
@@ -294,7 +294,7 @@ namespace EldaTix
                 string mod = cal == "OPEN" ? "acik" : cal == "CLOSED" ? (bit > simdi || J.IsTrue(s, "yogun") ? "yogun" : "kapali") : "";
                 l.Add(J.Obj("id", m.Id, "platform", m.Platform, "platformAd", PlatformAd(m.Platform), "ad", m.Ad, "aktif", m.Aktif,
                     "mod", mod, "kapaliBitis", bit > 0 ? bit : (object)null,
-                    "oto", EffOto(m), "bekleyen", BekleyenSayi(m.MagazaId),
+                    "oto", OtoKabulAcik(m), "bekleyen", BekleyenSayi(m.MagazaId),
                     "hata", J.S(s, "calismaHata").Length > 0 ? J.S(s, "calismaHata") : (hata ?? "")));
             }
             return l;

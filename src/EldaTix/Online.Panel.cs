@@ -225,7 +225,7 @@ namespace EldaTix
                 "address", J.Obj("address1", "Deneme Mahallesi, Deneme Sokak No: 1", "floor", "1", "doorNumber", "1", "district", "Merkez", "addressDescription", "Deneme siparişidir", "phone", "05000000000"),
                 "customerNote", "MimeroPOS test siparişi", "totalPrice", Math.Round(toplam, 2), "totalDeliveryPrice", 0,
                 "payment", J.Obj("paymentType", "ONLINE"), "userInformation", J.Obj("appName", uyg), "lines", lines);
-            bool oto = EffOto(m);
+            bool oto = OtoKabulAcik(m);
             var rec = Ayikla(paket);
             rec["magaza"] = m.MagazaId; rec["paket"] = oid; rec["uygulama"] = uyg;
             rec["platform"] = plt;
