@@ -389,7 +389,7 @@ namespace EldaTix
                 foreach (Control c in Controls)
                     if (!object.ReferenceEquals(c, kapatLbl)) { c.Cursor = Cursors.Hand; c.Click += (a, b) => { try { Panel.Ac(); } catch { } Close(); }; }
                 Click += (a, b) => { try { Panel.Ac(); } catch { } Close(); };
-                Paint += (a, e) => e.Graphics.DrawRectangle(new Pen(renk, 2), 1, 1, Width - 2, Height - 2);
+                Paint += (a, e) => { using (var kalem = new Pen(renk, 2)) e.Graphics.DrawRectangle(kalem, 1, 1, Width - 2, Height - 2); };
                 _kapat.Tick += (a, b) => Close(); _kapat.Start(); FormClosed += (a, b) => _kapat.Dispose();
             }
 

@@ -177,6 +177,7 @@ namespace EldaTix
                 Yazdir(Ornek(), null, 1);
                 var sayfalar = _onizle.GetPreviewPageInfo();
                 if (sayfalar.Length > 0) sayfalar[0].Image.Save(png, ImageFormat.Png);
+                foreach (var s in sayfalar) s.Image.Dispose();
             }
             finally
             {

@@ -482,7 +482,7 @@ namespace EldaTix
                             if (s.Status != ServiceControllerStatus.Stopped) { s.Stop(); s.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30)); }
                     }
                     catch { }
-                    Sc("delete \"" + h + "\"");
+                    if (Sc("delete \"" + h + "\"") != 0) { Alfa.Log.Write("[kasa] " + h + " hizmeti kaldırılamadı; sonraki açılışta yeniden denenecek."); continue; }
                     _hizmetOnbellek = null;
                     Yapildi("Önceki sürümün yanlışlıkla kurduğu " + p.Ad + " Mesaj Sunucusu hizmeti (" + h + ") kaldırıldı.", true);
                 }

@@ -123,14 +123,15 @@ namespace EldaTix
 
         private static List<Urun> Urunler()
         {
-            if (_urunler != null && (DateTime.UtcNow - _urunZaman).TotalMinutes < 3) return _urunler;
+            var u = _urunler;
+            if (u != null && (DateTime.UtcNow - _urunZaman).TotalMinutes < 3) return u;
             var por = Samba.Q("SELECT MenuItemId, Name FROM MenuItemPortions ORDER BY MenuItemId, Id")
                 .GroupBy(r => Db.I(r[0])).ToDictionary(g => g.Key, g => g.Select(r => Samba.S(r[1])).ToList());
-            _urunler = Samba.Q("SELECT Id, Name, COALESCE(GroupCode, '') FROM MenuItems WHERE COALESCE(Name, '') <> ''")
+            _urunler = u = Samba.Q("SELECT Id, Name, COALESCE(GroupCode, '') FROM MenuItems WHERE COALESCE(Name, '') <> ''")
                 .Select(r => new Urun { Id = Db.I(r[0]), Ad = Samba.S(r[1]), Norm = Norm(Samba.S(r[1])), Grup = Samba.S(r[2]), Por = por.TryGetValue(Db.I(r[0]), out var p) ? p : new List<string>() })
                 .ToList();
             _urunZaman = DateTime.UtcNow;
-            return _urunler;
+            return u;
         }
 
         // ---- ürün eşleştirme: panelde eşleştirilmiş pos ürünü kullanılır; yoksa ada göre bulunur ----

@@ -182,7 +182,8 @@ namespace EldaTix
             lock (_kilit) { en = J.D(Veri()["eslesmeyen"]).ToList(); }
             foreach (var kv in en.Take(50))                       // her 10dk'da en çok 50 ürün
             {
-                var e = J.D(kv.Value); if (e == null || _eslesme.ContainsKey(kv.Key)) continue;
+                var e = J.D(kv.Value); if (e == null) continue;
+                lock (_kilit) { if (_eslesme.ContainsKey(kv.Key)) continue; }
                 string ad = J.S(e, "ad");
                 string trId = kv.Key.StartsWith("id:") ? kv.Key.Substring(3) : "";
                 double fiyat = J.Num(e, "fiyat"); if (!(fiyat > 0)) fiyat = SonFiyat(ad);

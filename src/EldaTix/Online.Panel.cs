@@ -15,7 +15,7 @@ namespace EldaTix
             lock (_kilit)
             {
                 long sinir = J.NowMs() - 3L * 24 * 3600 * 1000;
-                k = Siparisler().Select(kv => { var r = J.D(kv.Value); if (r != null) r["_anahtar"] = kv.Key; return r; })
+                k = Siparisler().Select(kv => { var r = J.D(kv.Value); if (r != null) { r = new Dictionary<string, object>(r); r["_anahtar"] = kv.Key; } return r; })
                     .Where(r => r != null && (long)J.NumOr(J.Get(r, "olusmaMs"), 0) >= sinir)
                     .OrderByDescending(r => J.NumOr(J.Get(r, "olusmaMs"), 0)).Take(300).ToList();
                 mg = _magazalar.GroupBy(x => x.MagazaId).ToDictionary(g => g.Key, g => g.First().Ad);
