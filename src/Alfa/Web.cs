@@ -61,7 +61,7 @@ namespace Alfa
             catch (WebException e)
             {
                 var r = e.Response as HttpWebResponse;
-                if (r != null) using (r) Oku(r, sonuc);
+                if (r != null) using (r) try { Oku(r, sonuc); } catch (Exception x) { sonuc.Status = 0; sonuc.Text = x.Message; }
                 else { sonuc.Status = 0; sonuc.Text = e.Message; }
             }
             catch (Exception e) { sonuc.Status = 0; sonuc.Text = e.Message; }
